@@ -1,0 +1,16 @@
+using ColorMatch.Util;
+using System.Collections.Generic;
+
+namespace ColorMatch.UI.Designer.Generators.Pin.Hex
+{
+    /// <summary>
+    /// Pins a hollow box along the edge of the game area
+    /// </summary>
+    public class EdgeBoxLayout : InnerBoxLayout
+    {
+        public override IEnumerable<Util.Point> Generate(int width, int height)
+        {
+            return BoxInArea(width, height, width, height);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace ColorMatch.Util.Android
+{
+    public interface IAndroidKeyListener
+    {
+        void OnAndroidBackButton();
+    }
+}

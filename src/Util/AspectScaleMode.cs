@@ -1,0 +1,8 @@
+namespace ColorMatch.Util
+{
+    public enum AspectScaleMode
+    {
+        WidthSetsHeight = 0,
+        HeightSetsWidth,
+    }
+}
