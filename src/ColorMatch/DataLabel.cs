@@ -11,6 +11,7 @@ using SmartFormat.Core.Formatting;
 using SmartFormat.Core.Parsing;
 using SmartFormat.Core.Settings;
 using SmartFormat.Extensions;
+using ErrorAction = SmartFormat.Core.Settings.FormatErrorAction;
 
 /// <summary>
 /// A label that also includes support for the Godot translation intregration.
@@ -81,7 +82,7 @@ public sealed class DataLabel : DataLabelBase {
 
 	protected override SmartFormatter CreateFormatter(ErrorAction action) {
 		var f = base.CreateFormatter(action);
-		f.AddExtensions(new DictionarySource(f));
+		f.AddExtensions(new DictionarySource());
 		return f;
 	}
 
@@ -214,7 +215,7 @@ public sealed class DataLabel : DataLabelBase {
 		}
 
 		// the RawText of the first selector is the placeholder name
-		return format.Items.OfType<Placeholder>().Select(p => p.Selectors[0].RawText);
+		return format.Items.OfType<Placeholder>().Select(p => p.GetSelectors()[0].RawText);
 	}
 
 	bool IsNumericTypeForPlural(object value) {

@@ -7,6 +7,7 @@ using SmartFormat.Core.Formatting;
 using SmartFormat.Core.Parsing;
 using SmartFormat.Core.Settings;
 using SmartFormat.Extensions;
+using ErrorAction = SmartFormat.Core.Settings.FormatErrorAction;
 
 /// <summary>
 /// A Label that supports data formatting using SmartFormat. For example, Format can be set
@@ -64,7 +65,7 @@ public sealed class FormatLabel : DataLabelBase {
 
 	protected override SmartFormatter CreateFormatter(ErrorAction action) {
 		var f = base.CreateFormatter(action);
-		f.AddExtensions(new DefaultSource(f));
+		f.AddExtensions(new DefaultSource());
 		return f;
 	}
 

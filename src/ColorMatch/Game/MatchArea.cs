@@ -1,4 +1,3 @@
-using Ensure.That;
 using Godot;
 using ColorMatch.Data;
 using System;

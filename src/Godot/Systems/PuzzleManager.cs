@@ -120,18 +120,18 @@ namespace ColorMatch
         public PuzzleDefinition GetSpecialChromaLogoDefinition()
         {
             return new PuzzleDefinition(
-                Id: 0,
-                LayoutAlgorithm: PuzzleDefinition.LayoutAlgorithm.Hex,
-                GridRings: 5,
-                TileRadius: 11,
-                Colors: new List<Color>
+                id: 0,
+                layout: PuzzleDefinition.LayoutAlgorithm.Hex,
+                width: 9,
+                height: 17,
+                colorPoints: new List<Color>
                 {
                     new Color("62a9d1"),
                     new Color("6d4bc0"),
                     new Color("f26d94"),
                     new Color("f2e481")
                 },
-                FocusTiles: Enumerable.Empty<Point>()
+                pinnedIndexes: Enumerable.Empty<Point>()
             );
         }
 

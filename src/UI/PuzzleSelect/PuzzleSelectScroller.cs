@@ -66,7 +66,7 @@ namespace ColorMatch.UI.PuzzleSelect {
             foreach (PuzzleSelectItem item in childrenContainer.GetChildren()) {
                 childrenContainer.RemoveChild(item);
 
-                _ = this.CallBackground(() => {
+                this.CallBackground(() => {
                     item.QueueRecycleFree();
                 });
             }

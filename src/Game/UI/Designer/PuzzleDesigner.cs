@@ -388,7 +388,7 @@ namespace ColorMatch.UI.Designer
                     exitWithChangesConfirmDialog.Init("You have unsaved changes.\n\nDiscard changes?", "Discard", "Cancel");
 
                     AddChild(exitWithChangesConfirmDialog);
-                    exitWithChangesConfirmDialog.Connect(nameof(exitWithChangesConfirmDialog.Confirmed),
+                    exitWithChangesConfirmDialog.Connect(nameof(Popup2.Confirmed),
                         this, nameof(OnExitConfirmed));
                 }
                 exitWithChangesConfirmDialog.PopupCenteredTransition();

@@ -151,7 +151,7 @@ namespace ColorMatch.UI.GameArea
             isReplay = persistenceManager.GetPuzzleCompleted(def.Id);
             persistenceManager.PuzzleStarted(def);
 
-            int margins = def.Layout == PuzzleDefinition.ShapeLayout.Circle ? 0 : 32;
+            int margins = def.Layout == PuzzleDefinition.LayoutAlgorithm.Hex ? 0 : 32;
             matchAreaMargin.Set("custom_constants/margin_top", margins);
             matchAreaMargin.Set("custom_constants/margin_right", margins);
             matchAreaMargin.Set("custom_constants/margin_bottom", margins);

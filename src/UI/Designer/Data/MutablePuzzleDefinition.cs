@@ -82,7 +82,7 @@ namespace ColorMatch.UI.Designer.Data
           int heightUsed;
 
           // Steps here per side
-          if (Layout == LayoutAlgorithm.Rectangle)
+          if (Layout == LayoutAlgorithm.Rect)
           {
             edgeLength = Width - 1;
             heightUsed = Height - 1;
@@ -140,7 +140,7 @@ namespace ColorMatch.UI.Designer.Data
 
     private MatchShapeBase[] GetNeighbours(MatchShapeBase[,] grid, int x, int y)
     {
-      if (Layout == LayoutAlgorithm.Rectangle)
+      if (Layout == LayoutAlgorithm.Rect)
       {
         var top = y == 0 ? null : grid[x, y - 1];
         var bot = y == Height - 1 ? null : grid[x, y + 1];

@@ -12,6 +12,8 @@ namespace ColorMatch.Util.Localization.Formatting
     {
         // {interval:duration}
         public string[] Names { get; set; } = new string[] { "duration", "dur" };
+        public string Name { get; set; } = "duration";
+        public bool CanAutoDetect { get; set; } = false;
 
         public bool TryEvaluateFormat(IFormattingInfo formattingInfo)
         {

@@ -202,7 +202,7 @@ namespace ColorMatch.UI.GameArea
             if (this.matchArea is object && this.matchArea.GetParent() is object) {
                 this.matchArea.GetParent().RemoveChild(this.matchArea);
             }
-            var margin = def.Layout == PuzzleDefinition.LayoutAlgorithm.Square ? 0 : 64;
+            var margin = def.Layout == PuzzleDefinition.LayoutAlgorithm.Rect ? 0 : 64;
             this.matchAreaMargin.Set("custom_constants/margin_top", margin);
             this.matchAreaMargin.Set("custom_constants/margin_right", margin);
             this.matchAreaMargin.Set("custom_constants/margin_bottom", margin);

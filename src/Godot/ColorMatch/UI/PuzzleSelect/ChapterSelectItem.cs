@@ -1,7 +1,6 @@
 using System.Linq;
 using ColorMatch.Data;
 using ColorMatch.UI.GameArea;
-using ColorMatch.UI.Transitions;
 using ColorMatch.Util;
 using Godot;
 

@@ -2,8 +2,6 @@ using ColorMatch;
 using ColorMatch.Data;
 using ColorMatch.Game;
 using ColorMatch.UI.GameArea;
-using ColorMatch.UI.Modals;
-using ColorMatch.UI.Transitions;
 using ColorMatch.Util;
 using Godot;
 using System;

@@ -79,7 +79,7 @@ namespace ColorMatch.UI.PuzzleSelect
                 var chapter = puzzleManager.Chapters[i];
                 var item = PackedSceneResolver.Singleton.Value.Instance<ChapterSelectItem>();
 
-                item.Init(chapter, index: i + 1, persistenceManager: persistenceManager);
+                item.Init(chapter, chapterNum: i + 1, persistenceManager: persistenceManager);
                 item.Connect("ChapterSelected", this, "OnChapterSelected");
 
                 items.Add(item);
@@ -122,7 +122,7 @@ namespace ColorMatch.UI.PuzzleSelect
                     : (int?)null;
 
                 var unlockHint = PackedSceneResolver.Singleton.Value.Instance<ChapterSelectSeparator>();
-                unlockHint.Init(iconName: group.First().Chapter.Icon, unlockAt: hintUnlockAt);
+                unlockHint.Init(groupIcon: group.First().Chapter.Icon, unlockAt: hintUnlockAt);
                 unlockHint.SizeFlagsHorizontal = (int)SizeFlags.ExpandFill;
                 itemContainer.AddChild(unlockHint);
                 if (hintUnlockAt != null)
@@ -270,7 +270,7 @@ namespace ColorMatch.UI.PuzzleSelect
 
         // Special effects ---
 
-        public void TransitionShowHide(bool show, bool fast)
+        public void TransitionShowHide(bool show, bool fast = true)
         {
             transitionTween.RemoveAll();
 

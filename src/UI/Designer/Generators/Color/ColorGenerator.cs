@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GLayout = ColorMatch.Data.PuzzleDefinition.LayoutAlgorithm;
+using GLayout = ColorMatch.PuzzleDefinition.LayoutAlgorithm;
 using Godot;
 using ColorAlgs = ColorMatch.UI.Designer.Generators.Color.Algorithm;
 using ColorMatch.Util;

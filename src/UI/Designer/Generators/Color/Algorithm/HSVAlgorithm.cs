@@ -29,7 +29,7 @@ namespace ColorMatch.UI.Designer.Generators.Color.Algorithm
         colors.Add(c);
       }
 
-      if ((layout == PuzzleDefinition.LayoutAlgorithm.Rectangle)
+      if ((layout == PuzzleDefinition.LayoutAlgorithm.Rect)
           && (random.NextDouble() <= 0.025))
       {
         //Cause a singleton pin
