@@ -6,8 +6,9 @@ using ErrorAction = SmartFormat.Core.Settings.FormatErrorAction;
 
 /// <summary>
 /// Base of the labels whose text is produced by SmartFormat from data. Subclasses produce the text
-/// in RefreshText and check themselves: their design-time configuration shows as the editor's
-/// configuration warning, and when running both checks are reported to the log once the label is ready.
+/// in RefreshText and check themselves: in the editor the design-time configuration check is the
+/// configuration warning; when running it is logged once the label is ready, and the data check is
+/// logged whenever the label is drawn.
 /// </summary>
 [Tool]
 public abstract class DataLabelBase : Label {
@@ -25,18 +26,23 @@ public abstract class DataLabelBase : Label {
 
 	public override void _Ready() {
 		if (!Engine.EditorHint) {
-			var (configurationValid, configurationMessage) = ValidateDesignTimeConfiguration();
-			if (!configurationValid) {
-				GD.PushWarning($"{GetType().Name} '{Name}': {configurationMessage}");
-			}
-
-			var (dataValid, dataMessage) = ValidateData();
-			if (!dataValid) {
-				GD.PushWarning($"{GetType().Name} '{Name}': {dataMessage}");
+			var (valid, message) = ValidateDesignTimeConfiguration();
+			if (!valid) {
+				GD.PushWarning($"{GetType().Name} '{Name}': {message}");
 			}
 		}
 
 		RefreshText();
+	}
+
+	public override void _Notification(int what) {
+		// The data is checked when the label is drawn: then it is shown, and all of it has been given.
+		if (what == NotificationDraw && !Engine.EditorHint) {
+			var (valid, message) = ValidateData();
+			if (!valid) {
+				GD.PushWarning($"{GetType().Name} '{Name}': {message}");
+			}
+		}
 	}
 
 	public override string _GetConfigurationWarning() {
