@@ -25,7 +25,27 @@ namespace ColorMatch.Example
 			for (var elapsed = 0f; elapsed < seconds && tree.Step(FrameSeconds); elapsed += FrameSeconds)
 			{
 			}
+			// No renderer here: what the screen would show in words, the visible labels' and buttons' text.
+			GD.Print($"Exit code {tree.ExitCode} after {tree.FrameCount} frames; text on screen:");
+			PrintText(tree.Root);
 			return tree.ExitCode;
+		}
+
+		private static void PrintText(Node node)
+		{
+			foreach (Node child in node.GetChildren())
+			{
+				var visible = !(child is CanvasItem item) || item.IsVisibleInTree();
+				var text = child is Label label ? label.Text : child is Button button ? button.Text : null;
+				if (visible && !string.IsNullOrEmpty(text))
+				{
+					GD.Print($"  {child.GetPath()}: {text}");
+				}
+				if (visible)
+				{
+					PrintText(child);
+				}
+			}
 		}
 
 		/// <summary>
