@@ -10,42 +10,13 @@ namespace Godot {
 		}
 
 		[Signal] public delegate void animation_finished(string animName);
-		[Signal] public delegate void animation_started(string animName);
-		[Signal] public delegate void animation_changed(string oldName, string newName);
-		[Signal] public delegate void caches_cleared();
 
 		public string AssignedAnimation { get; set; } = string.Empty;
 
 		public string Autoplay { get; set; } = string.Empty;
 
-		public float PlaybackSpeed { get; set; } = 1.0f;
-
-		public float PlaybackDefaultBlendTime { get; set; }
-
-		public AnimationProcessMode PlaybackProcessMode { get; set; } = AnimationProcessMode.Idle;
-
-		public bool PlaybackActive {
-			get { return false; }
-			set { }
-		}
-
-		public string CurrentAnimation {
-			get { return string.Empty; }
-			set {
-				if (string.IsNullOrEmpty(value)) {
-					Stop();
-				} else {
-					Play(value);
-				}
-			}
-		}
-
 		public bool HasAnimation(string name) {
 			return false;
-		}
-
-		public string[] GetAnimationList() {
-			return new string[0];
 		}
 
 		public void Play(string name = "", float customBlend = -1f, float customSpeed = 1.0f, bool fromEnd = false) {
@@ -58,10 +29,6 @@ namespace Godot {
 			}
 		}
 
-		public void PlayBackwards(string name = "", float customBlend = -1f) {
-			Play(name, customBlend, -1, true);
-		}
-
 		public void Stop(bool reset = true) {
 		}
 
@@ -71,11 +38,6 @@ namespace Godot {
 
 		public void Seek(float seconds, bool update = false) {
 			GD.PushError("AnimationPlayer has no current animation to seek in.");
-		}
-
-		public float GetCurrentAnimationPosition() {
-			GD.PushError("AnimationPlayer has no current animation.");
-			return 0f;
 		}
 	}
 }

@@ -23,15 +23,11 @@ namespace Godot {
 
 		public float VolumeDb { get; set; }
 
-		public float PitchScale { get; set; } = 1.0f;
-
 		public bool Autoplay { get; set; }
 
 		public bool StreamPaused { get; set; }
 
 		public string Bus { get; set; } = "Master";
-
-		public MixTargetEnum MixTarget { get; set; } = MixTargetEnum.Stereo;
 
 		public bool Playing { get; private set; }
 
@@ -53,10 +49,6 @@ namespace Godot {
 
 		public bool IsPlaying() {
 			return Playing;
-		}
-
-		public float GetPlaybackPosition() {
-			return Playing ? playbackPosition : 0f;
 		}
 	}
 }

@@ -87,10 +87,6 @@ namespace Godot {
 			return Pressed;
 		}
 
-		public bool IsHovered() {
-			return hovering;
-		}
-
 		public DrawMode GetDrawMode() {
 			if (disabled) {
 				return DrawMode.Disabled;

@@ -5,13 +5,9 @@ namespace Godot {
 		// As in Godot 3, CPU particles emit from the start.
 		public bool Emitting { get; set; } = true;
 
-		public bool OneShot { get; set; }
-
 		public int Amount { get; set; } = 8;
 
 		public float Lifetime { get; set; } = 1.0f;
-
-		public float Explosiveness { get; set; }
 
 		public void Restart() {
 			Emitting = true;

@@ -5,8 +5,6 @@
 namespace Godot {
 	public class ColorPicker : BoxContainer {
 		[Signal] public delegate void color_changed(Color color);
-		[Signal] public delegate void preset_added(Color color);
-		[Signal] public delegate void preset_removed(Color color);
 
 		private Color color = new Color(1, 1, 1, 1);
 
@@ -27,14 +25,6 @@ namespace Godot {
 		public bool EditAlpha { get; set; } = true;
 
 		public bool HsvMode { get; set; }
-
-		public bool RawMode { get; set; }
-
-		public bool DeferredMode { get; set; }
-
-		public bool PresetsEnabled { get; set; } = true;
-
-		public bool PresetsVisible { get; set; } = true;
 	}
 
 	public class ColorPickerButton : Button {

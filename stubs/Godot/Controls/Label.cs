@@ -36,12 +36,6 @@ namespace Godot {
 
 		public AlignEnum Align { get; set; } = AlignEnum.Left;
 
-		public VAlign Valign { get; set; } = VAlign.Top;
-
-		public bool Autowrap { get; set; }
-
 		public bool ClipText { get; set; }
-
-		public bool Uppercase { get; set; }
 	}
 }

@@ -4,7 +4,6 @@
 namespace Godot {
 	public class LineEdit : Control {
 		[Signal] public delegate void text_changed(string newText);
-		[Signal] public delegate void text_entered(string newText);
 
 		private string text = string.Empty;
 

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 namespace Godot {
 	public class OptionButton : Button {
 		[Signal] public delegate void item_selected(int index);
-		[Signal] public delegate void item_focused(int index);
 
 		private readonly PopupMenu popup;
 		private int current = -1;
@@ -74,22 +73,11 @@ namespace Godot {
 			set { SelectItem(value, false); }
 		}
 
-		public int GetSelected() {
-			return current;
-		}
-
 		public int GetSelectedId() {
 			if (current < 0) {
 				return 0;
 			}
 			return popup.GetItemId(current);
-		}
-
-		public object GetSelectedMetadata() {
-			if (current < 0) {
-				return null;
-			}
-			return popup.GetItemMetadata(current);
 		}
 
 		public void Select(int idx) {
@@ -127,8 +115,6 @@ namespace Godot {
 
 	public class PopupMenu : Popup {
 		[Signal] public delegate void id_pressed(int id);
-		[Signal] public delegate void index_pressed(int index);
-		[Signal] public delegate void id_focused(int id);
 
 		private class Item {
 			public string Text;
@@ -178,26 +164,6 @@ namespace Godot {
 
 		public object GetItemMetadata(int idx) {
 			return InRange(idx) ? items[idx].Metadata : null;
-		}
-
-		public bool IsItemChecked(int idx) {
-			return InRange(idx) && items[idx].Checked;
-		}
-
-		public void SetItemChecked(int idx, bool @checked) {
-			if (InRange(idx)) {
-				items[idx].Checked = @checked;
-			}
-		}
-
-		public bool IsItemDisabled(int idx) {
-			return InRange(idx) && items[idx].Disabled;
-		}
-
-		public void SetItemDisabled(int idx, bool disabled) {
-			if (InRange(idx)) {
-				items[idx].Disabled = disabled;
-			}
 		}
 
 		public void RemoveItem(int idx) {

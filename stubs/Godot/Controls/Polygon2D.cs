@@ -13,9 +13,5 @@ namespace Godot {
 		}
 
 		public Color Color { get; set; } = new Color(1, 1, 1, 1);
-
-		public bool Antialiased { get; set; }
-
-		public Vector2 Offset { get; set; }
 	}
 }

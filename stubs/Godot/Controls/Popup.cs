@@ -25,8 +25,6 @@ namespace Godot {
 			}
 		}
 
-		public bool PopupExclusive { get; set; }
-
 		/// <summary>Shows the popup, in the given bounds when they have an area (Godot's popup()).</summary>
 		public void Popup_(Rect2? bounds = null) {
 			EmitSignal("about_to_show");
@@ -48,13 +46,6 @@ namespace Godot {
 			}
 			var rect = new Rect2(((windowSize - popupSize) / 2.0f).Floor(), popupSize);
 			Popup_(rect);
-		}
-
-		/// <summary>Shows the popup in the middle of the viewport, at the given ratio of its size.</summary>
-		public void PopupCenteredRatio(float ratio = 0.75f) {
-			Vector2 windowSize = GetViewportRect().Size;
-			Vector2 popupSize = (windowSize * ratio).Floor();
-			Popup_(new Rect2(((windowSize - popupSize) / 2.0f).Floor(), popupSize));
 		}
 	}
 

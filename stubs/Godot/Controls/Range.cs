@@ -19,15 +19,6 @@ namespace Godot {
 			set { SetValue(value); }
 		}
 
-		public double MinValue {
-			get { return minValue; }
-			set {
-				minValue = value;
-				SetValue(this.value);
-				EmitSignal("changed");
-			}
-		}
-
 		public double MaxValue {
 			get { return maxValue; }
 			set {
@@ -48,32 +39,11 @@ namespace Godot {
 			}
 		}
 
-		public double Page {
-			get { return page; }
-			set {
-				page = value;
-				SetValue(this.value);
-				EmitSignal("changed");
-			}
-		}
-
 		public bool Rounded { get; set; }
 
 		public bool AllowGreater { get; set; }
 
 		public bool AllowLesser { get; set; }
-
-		public double Ratio {
-			get {
-				if (maxValue == minValue) {
-					return 1.0;
-				}
-				return Mathf.Clamp((float)((value - minValue) / (maxValue - minValue)), 0f, 1f);
-			}
-			set {
-				Value = minValue + (maxValue - minValue) * value;
-			}
-		}
 
 		private void SetValue(double val) {
 			if (step > 0) {
@@ -99,12 +69,6 @@ namespace Godot {
 
 	public class Slider : Range {
 		public bool Editable { get; set; } = true;
-
-		public bool Scrollable { get; set; } = true;
-
-		public int TickCount { get; set; }
-
-		public bool TicksOnBorders { get; set; }
 	}
 
 	public class HSlider : Slider {

@@ -2,22 +2,11 @@
 // A stand-in, not an engine: plain holders of their values; nothing is drawn.
 namespace Godot {
 	public class StyleBox : Resource {
-		public float ContentMarginLeft { get; set; } = -1;
-
-		public float ContentMarginRight { get; set; } = -1;
-
-		public float ContentMarginTop { get; set; } = -1;
-
-		public float ContentMarginBottom { get; set; } = -1;
 	}
 
 	public class StyleBoxFlat : StyleBox {
 		public Color BgColor { get; set; } = new Color(0.6f, 0.6f, 0.6f, 1f);
 
-		public Color BorderColor { get; set; } = new Color(0.8f, 0.8f, 0.8f, 1f);
-
 		public bool DrawCenter { get; set; } = true;
-
-		public bool AntiAliasing { get; set; } = true;
 	}
 }

@@ -48,11 +48,8 @@ namespace Godot {
 
 #pragma warning disable CS8981
 	public abstract class CanvasItem : Node {
-		public const int NotificationTransformChanged = 2000;
 		public const int NotificationDraw = 30;
 		public const int NotificationVisibilityChanged = 31;
-		public const int NotificationEnterCanvas = 32;
-		public const int NotificationExitCanvas = 33;
 
 		[Signal] public delegate void draw();
 		[Signal] public delegate void visibility_changed();
@@ -81,8 +78,6 @@ namespace Godot {
 		}
 
 		public Color Modulate { get; set; } = new Color(1, 1, 1, 1);
-
-		public Color SelfModulate { get; set; } = new Color(1, 1, 1, 1);
 
 		public void Hide() {
 			Visible = false;

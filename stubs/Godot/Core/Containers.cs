@@ -244,14 +244,6 @@ namespace Godot {
 			}
 		}
 
-		public int ScrollHorizontal {
-			get => scrollHorizontal;
-			set {
-				scrollHorizontal = Clamp(value, ContentSize().x - RectSize.x);
-				QueueSort();
-			}
-		}
-
 		private static int Clamp(int value, float max) {
 			return Math.Max(0, Math.Min(value, (int)Math.Max(0, max)));
 		}

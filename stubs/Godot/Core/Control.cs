@@ -8,14 +8,7 @@ namespace Godot {
 #pragma warning disable CS8981
 	public class Control : CanvasItem {
 		public const int NotificationResized = 40;
-		public const int NotificationMouseEnter = 41;
-		public const int NotificationMouseExit = 42;
-		public const int NotificationFocusEnter = 43;
-		public const int NotificationFocusExit = 44;
 		public const int NotificationThemeChanged = 45;
-		public const int NotificationModalClose = 46;
-		public const int NotificationScrollBegin = 47;
-		public const int NotificationScrollEnd = 48;
 
 		public enum MouseFilterEnum {
 			Stop = 0,
@@ -120,10 +113,6 @@ namespace Godot {
 				x.Oy = position.y + pivot.y - (x.B * pivot.x + x.D * pivot.y);
 				return x;
 			}
-		}
-
-		public Rect2 GetRect() {
-			return new Rect2(RectPosition, RectSize);
 		}
 
 		public Rect2 GetGlobalRect() {

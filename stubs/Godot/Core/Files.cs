@@ -270,29 +270,12 @@ namespace Godot {
 			return entry.Name;
 		}
 
-		public bool CurrentIsDir() {
-			return currentIsDir;
-		}
-
 		public void ListDirEnd() {
 			listing = null;
 		}
 
 		public bool FileExists(string path) {
 			return System.IO.File.Exists(Full(path));
-		}
-
-		public bool DirExists(string path) {
-			return System.IO.Directory.Exists(Full(path));
-		}
-
-		public Error MakeDirRecursive(string path) {
-			try {
-				System.IO.Directory.CreateDirectory(Full(path));
-				return Error.Ok;
-			} catch (Exception) {
-				return Error.CantCreate;
-			}
 		}
 
 		public Error Remove(string path) {

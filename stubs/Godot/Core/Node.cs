@@ -13,17 +13,11 @@ namespace Godot {
 		public const int NotificationExitTree = 11;
 		public const int NotificationMovedInParent = 12;
 		public const int NotificationReady = 13;
-		public const int NotificationPaused = 14;
-		public const int NotificationUnpaused = 15;
 		public const int NotificationPhysicsProcess = 16;
 		public const int NotificationProcess = 17;
 		public const int NotificationParented = 18;
 		public const int NotificationUnparented = 19;
 		public const int NotificationInstanced = 20;
-		public const int NotificationPathChanged = 23;
-		public const int NotificationInternalProcess = 25;
-		public const int NotificationInternalPhysicsProcess = 26;
-		public const int NotificationPostEnterTree = 27;
 
 		[Signal] public delegate void ready();
 		[Signal] public delegate void tree_entered();
@@ -522,10 +516,6 @@ namespace Godot {
 			} else {
 				Free();
 			}
-		}
-
-		public bool IsQueuedForDeletion() {
-			return queuedForDeletion;
 		}
 
 		#endregion

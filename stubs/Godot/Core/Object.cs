@@ -15,7 +15,6 @@ namespace Godot {
 			ReferenceCounted = 8,
 		}
 
-		public const int NotificationPostinitialize = 0;
 		public const int NotificationPredelete = 1;
 
 		private sealed class Connection {

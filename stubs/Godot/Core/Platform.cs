@@ -94,10 +94,6 @@ namespace Godot {
 			new Bus { Name = "Sounds" },
 		};
 
-		public static int GetBusCount() {
-			return buses.Count;
-		}
-
 		public static int GetBusIndex(string busName) {
 			return buses.FindIndex(b => b.Name == busName);
 		}

@@ -218,47 +218,6 @@ namespace Godot {
 			}
 		}
 
-		public static Color Color8(byte r8, byte g8, byte b8, byte a8 = 255) {
-			return new Color(r8 / 255f, g8 / 255f, b8 / 255f, a8 / 255f);
-		}
-
-		public Color Blend(Color over) {
-			Color res;
-			float sa = 1.0f - over.a;
-			res.a = a * sa + over.a;
-			if (res.a == 0) {
-				return new Color(0, 0, 0, 0);
-			}
-			res.r = (r * a * sa + over.r * over.a) / res.a;
-			res.g = (g * a * sa + over.g * over.a) / res.a;
-			res.b = (b * a * sa + over.b * over.a) / res.a;
-			return res;
-		}
-
-		public Color Contrasted() {
-			return new Color((r + 0.5f) % 1.0f, (g + 0.5f) % 1.0f, (b + 0.5f) % 1.0f, a);
-		}
-
-		public Color Darkened(float amount) {
-			Color res = this;
-			res.r = res.r * (1.0f - amount);
-			res.g = res.g * (1.0f - amount);
-			res.b = res.b * (1.0f - amount);
-			return res;
-		}
-
-		public Color Lightened(float amount) {
-			Color res = this;
-			res.r = res.r + (1.0f - res.r) * amount;
-			res.g = res.g + (1.0f - res.g) * amount;
-			res.b = res.b + (1.0f - res.b) * amount;
-			return res;
-		}
-
-		public Color Inverted() {
-			return new Color(1.0f - r, 1.0f - g, 1.0f - b, a);
-		}
-
 		public Color LinearInterpolate(Color c, float t) {
 			return new Color(
 				Mathf.Lerp(r, c.r, t),
@@ -266,28 +225,6 @@ namespace Godot {
 				Mathf.Lerp(b, c.b, t),
 				Mathf.Lerp(a, c.a, t)
 			);
-		}
-
-		public int ToRgba32() {
-			int c = (byte)Math.Round(r * 255);
-			c <<= 8;
-			c |= (byte)Math.Round(g * 255);
-			c <<= 8;
-			c |= (byte)Math.Round(b * 255);
-			c <<= 8;
-			c |= (byte)Math.Round(a * 255);
-			return c;
-		}
-
-		public int ToArgb32() {
-			int c = (byte)Math.Round(a * 255);
-			c <<= 8;
-			c |= (byte)Math.Round(r * 255);
-			c <<= 8;
-			c |= (byte)Math.Round(g * 255);
-			c <<= 8;
-			c |= (byte)Math.Round(b * 255);
-			return c;
 		}
 
 		/// <summary>Godot 3's html form: lower-case hex, no '#', "aarrggbb" with alpha, "rrggbb" without.</summary>
@@ -342,24 +279,6 @@ namespace Godot {
 				}
 			}
 			return ig;
-		}
-
-		public static bool HtmlIsValid(string color) {
-			if (color.Length == 0) {
-				return false;
-			}
-			if (color[0] == '#') {
-				color = color.Substring(1);
-			}
-			if (color.Length != 6 && color.Length != 8) {
-				return false;
-			}
-			for (int i = 0; i < color.Length; i += 2) {
-				if (ParseCol8(color, i) < 0) {
-					return false;
-				}
-			}
-			return true;
 		}
 
 		public static Color operator +(Color left, Color right) {

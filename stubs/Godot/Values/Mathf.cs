@@ -4,12 +4,10 @@ using System;
 
 namespace Godot {
 	public static class Mathf {
-		public const float Tau = (float)(2 * Math.PI);
 		public const float Pi = (float)Math.PI;
 		public const float Inf = float.PositiveInfinity;
 		public const float NaN = float.NaN;
 		public const float E = (float)Math.E;
-		public const float Sqrt2 = 1.41421356f;
 		public const float Epsilon = 1e-06f;
 
 		private const float Deg2RadConst = (float)(Math.PI / 180.0);
@@ -43,10 +41,6 @@ namespace Godot {
 			return (float)Math.Ceiling(s);
 		}
 
-		public static int CeilToInt(float s) {
-			return (int)Math.Ceiling(s);
-		}
-
 		public static int Clamp(int value, int min, int max) {
 			return value < min ? min : value > max ? max : value;
 		}
@@ -63,10 +57,6 @@ namespace Godot {
 			return deg * Deg2RadConst;
 		}
 
-		public static float Rad2Deg(float rad) {
-			return rad * Rad2DegConst;
-		}
-
 		public static float Exp(float s) {
 			return (float)Math.Exp(s);
 		}
@@ -77,10 +67,6 @@ namespace Godot {
 
 		public static int FloorToInt(float s) {
 			return (int)Math.Floor(s);
-		}
-
-		public static float InverseLerp(float from, float to, float weight) {
-			return (weight - from) / (to - from);
 		}
 
 		public static bool IsEqualApprox(float a, float b) {
@@ -96,10 +82,6 @@ namespace Godot {
 
 		public static bool IsZeroApprox(float s) {
 			return Abs(s) < Epsilon;
-		}
-
-		public static bool IsInf(float s) {
-			return float.IsInfinity(s);
 		}
 
 		public static bool IsNaN(float s) {
@@ -172,14 +154,6 @@ namespace Godot {
 
 		public static float Sin(float s) {
 			return (float)Math.Sin(s);
-		}
-
-		public static float SmoothStep(float from, float to, float weight) {
-			if (IsEqualApprox(from, to)) {
-				return from;
-			}
-			float x = Clamp((weight - from) / (to - from), 0.0f, 1.0f);
-			return x * x * (3 - 2 * x);
 		}
 
 		public static float Sqrt(float s) {

@@ -48,41 +48,8 @@ namespace Godot {
 			return path;
 		}
 
-		public bool IsAbsolute() {
-			return path.StartsWith("/");
-		}
-
-		public bool IsEmpty() {
-			return path.Length == 0;
-		}
-
-		public int GetNameCount() {
-			return names.Length;
-		}
-
 		public string GetName(int idx) {
 			return names[idx];
-		}
-
-		public int GetSubnameCount() {
-			return subNames.Length;
-		}
-
-		public string GetSubname(int idx) {
-			return subNames[idx];
-		}
-
-		public string GetConcatenatedSubnames() {
-			return string.Join(":", subNames);
-		}
-
-		public NodePath GetAsPropertyPath() {
-			if (subNames.Length > 0 && names.Length == 0) {
-				return this;
-			}
-			var parts = new List<string>(names);
-			parts.AddRange(subNames);
-			return new NodePath(":" + string.Join(":", parts));
 		}
 
 		public void Dispose() {

@@ -23,10 +23,6 @@ namespace Godot {
 			set { _size = value - _position; }
 		}
 
-		public float Area {
-			get { return GetArea(); }
-		}
-
 		public Rect2(Vector2 position, Vector2 size) {
 			_position = position;
 			_size = size;
@@ -53,26 +49,6 @@ namespace Godot {
 			return new Rect2(topLeft, _size.Abs());
 		}
 
-		public Rect2 Clip(Rect2 b) {
-			Rect2 newRect = b;
-			if (!Intersects(newRect)) {
-				return new Rect2();
-			}
-			newRect._position.x = Mathf.Max(b._position.x, _position.x);
-			newRect._position.y = Mathf.Max(b._position.y, _position.y);
-			Vector2 bEnd = b._position + b._size;
-			Vector2 end = _position + _size;
-			newRect._size.x = Mathf.Min(bEnd.x, end.x) - newRect._position.x;
-			newRect._size.y = Mathf.Min(bEnd.y, end.y) - newRect._position.y;
-			return newRect;
-		}
-
-		public bool Encloses(Rect2 b) {
-			return b._position.x >= _position.x && b._position.y >= _position.y &&
-				b._position.x + b._size.x < _position.x + _size.x &&
-				b._position.y + b._size.y < _position.y + _size.y;
-		}
-
 		public Rect2 Expand(Vector2 to) {
 			Rect2 expanded = this;
 			Vector2 begin = expanded._position;
@@ -96,24 +72,6 @@ namespace Godot {
 
 		public float GetArea() {
 			return _size.x * _size.y;
-		}
-
-		public Rect2 Grow(float by) {
-			Rect2 g = this;
-			g._position.x -= by;
-			g._position.y -= by;
-			g._size.x += by * 2;
-			g._size.y += by * 2;
-			return g;
-		}
-
-		public Rect2 GrowIndividual(float left, float top, float right, float bottom) {
-			Rect2 g = this;
-			g._position.x -= left;
-			g._position.y -= top;
-			g._size.x += left + right;
-			g._size.y += top + bottom;
-			return g;
 		}
 
 		public bool HasNoArea() {
@@ -165,16 +123,6 @@ namespace Godot {
 				}
 			}
 			return true;
-		}
-
-		public Rect2 Merge(Rect2 b) {
-			Rect2 newRect;
-			newRect._position.x = Mathf.Min(b._position.x, _position.x);
-			newRect._position.y = Mathf.Min(b._position.y, _position.y);
-			newRect._size.x = Mathf.Max(b._position.x + b._size.x, _position.x + _size.x);
-			newRect._size.y = Mathf.Max(b._position.y + b._size.y, _position.y + _size.y);
-			newRect._size -= newRect._position;
-			return newRect;
 		}
 
 		public static bool operator ==(Rect2 left, Rect2 right) {

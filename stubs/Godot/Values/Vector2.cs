@@ -5,11 +5,6 @@ using System;
 namespace Godot {
 	[Serializable]
 	public struct Vector2 : IEquatable<Vector2> {
-		public enum Axis {
-			X = 0,
-			Y
-		}
-
 		public float x;
 		public float y;
 
@@ -42,10 +37,7 @@ namespace Godot {
 
 		public static Vector2 Zero { get { return new Vector2(0, 0); } }
 		public static Vector2 One { get { return new Vector2(1, 1); } }
-		public static Vector2 NegOne { get { return new Vector2(-1, -1); } }
 		public static Vector2 Inf { get { return new Vector2(Mathf.Inf, Mathf.Inf); } }
-		public static Vector2 Up { get { return new Vector2(0, -1); } }
-		public static Vector2 Down { get { return new Vector2(0, 1); } }
 		public static Vector2 Right { get { return new Vector2(1, 0); } }
 		public static Vector2 Left { get { return new Vector2(-1, 0); } }
 
@@ -53,42 +45,12 @@ namespace Godot {
 			return new Vector2(Mathf.Abs(x), Mathf.Abs(y));
 		}
 
-		public float Angle() {
-			return Mathf.Atan2(y, x);
-		}
-
-		public float AngleTo(Vector2 to) {
-			return Mathf.Atan2(Cross(to), Dot(to));
-		}
-
-		public float AngleToPoint(Vector2 to) {
-			return Mathf.Atan2(y - to.y, x - to.x);
-		}
-
-		public float Aspect() {
-			return x / y;
-		}
-
 		public Vector2 Ceil() {
 			return new Vector2(Mathf.Ceil(x), Mathf.Ceil(y));
 		}
 
-		public Vector2 Clamped(float length) {
-			Vector2 v = this;
-			float l = Length();
-			if (l > 0 && length < l) {
-				v /= l;
-				v *= length;
-			}
-			return v;
-		}
-
 		public float Cross(Vector2 b) {
 			return x * b.y - y * b.x;
-		}
-
-		public Vector2 DirectionTo(Vector2 b) {
-			return new Vector2(b.x - x, b.y - y).Normalized();
 		}
 
 		public float DistanceSquaredTo(Vector2 to) {
@@ -105,10 +67,6 @@ namespace Godot {
 
 		public Vector2 Floor() {
 			return new Vector2(Mathf.Floor(x), Mathf.Floor(y));
-		}
-
-		public bool IsNormalized() {
-			return Mathf.Abs(LengthSquared() - 1.0f) < Mathf.Epsilon;
 		}
 
 		public float Length() {
@@ -146,10 +104,6 @@ namespace Godot {
 			return new Vector2(Mathf.PosMod(x, mod), Mathf.PosMod(y, mod));
 		}
 
-		public Vector2 Project(Vector2 onNormal) {
-			return onNormal * (Dot(onNormal) / onNormal.LengthSquared());
-		}
-
 		public Vector2 Reflect(Vector2 n) {
 			return 2 * Dot(n) * n - this;
 		}
@@ -158,30 +112,12 @@ namespace Godot {
 			return -Reflect(n);
 		}
 
-		public Vector2 Slide(Vector2 n) {
-			return this - n * Dot(n);
-		}
-
-		public Vector2 Rotated(float phi) {
-			float sine = Mathf.Sin(phi);
-			float cosi = Mathf.Cos(phi);
-			return new Vector2(x * cosi - y * sine, x * sine + y * cosi);
-		}
-
 		public Vector2 Round() {
 			return new Vector2(Mathf.Round(x), Mathf.Round(y));
 		}
 
 		public Vector2 Sign() {
 			return new Vector2(Mathf.Sign(x), Mathf.Sign(y));
-		}
-
-		public Vector2 Snapped(Vector2 step) {
-			return new Vector2(Mathf.Stepify(x, step.x), Mathf.Stepify(y, step.y));
-		}
-
-		public Vector2 Tangent() {
-			return new Vector2(y, -x);
 		}
 
 		public static Vector2 operator +(Vector2 left, Vector2 right) {
