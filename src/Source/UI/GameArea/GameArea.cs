@@ -314,6 +314,8 @@ namespace ColorMatch.UI.GameArea
             transitionTween.Start();
 
             closeSound.Play();
+
+            AndroidKeyStackManager.Instance.PopListener(this);
         }
 
         private void OnDimensionsTransitionCompleted()
