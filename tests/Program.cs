@@ -3,7 +3,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using ColorMatch.Data;
 using ColorMatch.Example;
+using ColorMatch.Game;
+using ColorMatch.UI.PuzzleSelect;
 using ColorMatch.Util;
 using Godot;
 using Xunit;
@@ -123,6 +126,47 @@ namespace ColorMatch.Tests
 		{
 			button.EmitSignal("pressed");
 			Step();
+		}
+
+		/// <summary>Writes a user:// save with the project's own PersistenceManager, for a program started on it; returns the folder.</summary>
+		public static string Save(Action<PersistenceManager, PuzzleManager> change)
+		{
+			var user = NewFolder();
+			ProjectSettings.ResPath = Start.FindResFolder();
+			ProjectSettings.UserPath = user;
+			var saved = new PersistenceManager();
+			saved.RestoreState();
+			change(saved, new PuzzleManager());
+			return user;
+		}
+
+		/// <summary>
+		/// Chooses the focused puzzle card: the scroller's PuzzleSelected, which its tap handler emits (a tap at the card lands
+		/// on PuzzleSelect's full-rect buttons, whose rects only a scene sets); steps until the tiles take input.
+		/// </summary>
+		public MatchArea OpenFocusedPuzzle()
+		{
+			var select = Find<PuzzleSelect>();
+			Field<PuzzleSelectScroller>(select, "scrollArea").EmitSignal(nameof(PuzzleSelectScroller.PuzzleSelected), select.FocusedItem);
+			StepUntil(() => !select.Visible && Find<MatchArea>().Enabled);
+			Step(1);
+			return Find<MatchArea>();
+		}
+
+		public static Dictionary<MatchShapeBase, MatchShapePosition> Tiles(MatchArea area) => Field<Dictionary<MatchShapeBase, MatchShapePosition>>(area, "positionMap");
+
+		public static Vector2 Center(MatchShapePosition tile) => tile.MatchShape.ToGlobal(tile.MatchShape.Bounds / 2);
+
+		/// <summary>Taps each misplaced tile, then the tile at its place, until every tile is where it belongs (or a swap fails).</summary>
+		public void Solve(MatchArea area)
+		{
+			var tiles = Tiles(area).Values;
+			for (var i = 0; i < tiles.Count && tiles.FirstOrDefault(t => t.Position != t.TargetPosition) is MatchShapePosition wrong; i++)
+			{
+				Tap(Center(wrong));
+				Tap(Center(tiles.First(t => t.Position == wrong.TargetPosition)));
+				Step(0.5f);
+			}
 		}
 
 		public IEnumerable<string> Errors => GD.LogLines.Where(l => l.StartsWith("ERROR"));
