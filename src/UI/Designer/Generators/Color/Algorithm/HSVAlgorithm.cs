@@ -24,7 +24,7 @@ namespace ColorMatch.UI.Designer.Generators.Color.Algorithm
       }
       for (int i = 0; i < 4; i++)
       {
-        float hue = (offset + (step * (i - 1) + (0.8f + (float)random.NextDouble() * 0.4f) * step)) % 1;
+        float hue = Mathf.PosMod(offset + (step * (i - 1) + (0.8f + (float)random.NextDouble() * 0.4f) * step), 1);
         Godot.Color c = Godot.Color.FromHsv(hue, saturation, intensity);
         colors.Add(c);
       }
