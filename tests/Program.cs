@@ -3,7 +3,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using ColorMatch.Data;
 using ColorMatch.Example;
+using ColorMatch.Game;
+using ColorMatch.UI.GameArea;
+using ColorMatch.UI.PuzzleSelect;
 using ColorMatch.Util;
 using Godot;
 using Xunit;
@@ -53,6 +57,18 @@ namespace ColorMatch.Tests
 				System.IO.File.Copy(file, target);
 			}
 			return copy;
+		}
+
+		/// <summary>A new user:// folder holding the progress that the given action makes (on the given res://).</summary>
+		public static string NewUser(string resFolder, Action<PersistenceManager, PuzzleManager> progress)
+		{
+			var userFolder = NewFolder();
+			ProjectSettings.ResPath = resFolder;
+			ProjectSettings.UserPath = userFolder;
+			var persistence = new PersistenceManager();
+			persistence.RestoreState();
+			progress(persistence, new PuzzleManager());
+			return userFolder;
 		}
 
 		public void Step(float seconds = Start.FrameSeconds)
@@ -110,6 +126,31 @@ namespace ColorMatch.Tests
 			Step();
 			Input.ParseInputEvent(new InputEventMouseButton { Position = position, Pressed = false, ButtonIndex = (int)ButtonList.Left });
 			Step();
+		}
+
+		/// <summary>
+		/// Opens the puzzle select's focused puzzle as a tap on its preview does: the scroller's tap handler emits
+		/// PuzzleSelected. The previews have no size to tap here: the scroller's one layout pass subtracts the height of
+		/// PuzzleSelectScrollerNumbers, which, without its scene, is the scroller's own.
+		/// </summary>
+		public MatchArea PlayFocusedPuzzle()
+		{
+			Find<PuzzleSelectScroller>().EmitSignal(nameof(PuzzleSelectScroller.PuzzleSelected), Find<PuzzleSelect>().FocusedItem);
+			return Field<MatchArea>(Find<GameArea>(), "matchArea");
+		}
+
+		/// <summary>Once the puzzle is shuffled, solves it by taps: each pair of taps puts one colour in its place.</summary>
+		public void SolveByTaps(MatchArea area)
+		{
+			var positions = Field<Dictionary<MatchShapeBase, MatchShapePosition>>(area, "positionMap").Values;
+			StepUntil(() => area.Enabled && positions.Any(p => p.Position != p.TargetPosition));
+			for (var wrong = positions.FirstOrDefault(p => p.Position != p.TargetPosition); wrong != null; wrong = positions.FirstOrDefault(p => p.Position != p.TargetPosition))
+			{
+				var place = positions.Single(p => p.Position == wrong.TargetPosition).MatchShape;
+				Tap(wrong.MatchShape.ToGlobal(wrong.MatchShape.Bounds / 2));
+				Tap(place.ToGlobal(place.Bounds / 2));
+				Step(0.25f);
+			}
 		}
 
 		/// <summary>Android's back button, sent from the root as the OS does.</summary>
