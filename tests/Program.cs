@@ -19,16 +19,14 @@ namespace ColorMatch.Tests
 	{
 		public readonly SceneTree Tree;
 		public readonly string ResFolder;
-		public readonly string UserFolder;
 
 		/// <summary>Starts the named main class in a copy of src/ (res://) and the given or a new user:// folder.</summary>
 		public Program(string mainClass, string userFolder = null, string resFolder = null)
 		{
 			ResFolder = resFolder ?? CopyOfRes();
-			UserFolder = userFolder ?? NewFolder();
 			PackedSceneResolver.Singleton = new Lazy<PackedSceneResolver>();
 			GD.ClearLog();
-			Tree = Start.CreateTree(mainClass, ResFolder, UserFolder);
+			Tree = Start.CreateTree(mainClass, ResFolder, userFolder ?? NewFolder());
 		}
 
 		public Node Main => Tree.Root.GetChild(Tree.Root.GetChildCount() - 1);
