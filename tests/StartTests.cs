@@ -1,5 +1,3 @@
-using System.Linq;
-using ColorMatch.UI.PuzzleSelect;
 using Godot;
 using Xunit;
 
@@ -8,15 +6,24 @@ namespace ColorMatch.Tests
 	public class StartTests
 	{
 		[Fact]
-		public void MainStartsWithThePuzzleSelectFilledForTheChapterToPlay()
+		public void TheStartRunsMainAndShowsTheChapterToPlay()
 		{
-			using var program = new Program("Main");
-			program.Step(1);
+			var user = System.Environment.GetEnvironmentVariable("COLORMATCH_USER");
+			System.Environment.SetEnvironmentVariable("COLORMATCH_USER", Program.NewFolder());
+			GD.ClearLog();
+			try
+			{
+				Assert.Equal(0, ColorMatch.Example.Start.Main(new[] { "Main", "1" }));
+			}
+			finally
+			{
+				System.Environment.SetEnvironmentVariable("COLORMATCH_USER", user);
+				ProjectSettings.ResPath = ProjectSettings.UserPath = null;
+			}
 
-			var select = program.Find<PuzzleSelect>();
-			Assert.NotNull(select.FocusedItem);
-			Assert.Equal(1, select.FocusedItem.PuzzleDefinition.Id);
-			Assert.NotNull(program.Tree.Root.GetNodeOrNull("BackgroundCaller"));
+			// The catalogs' texts, filled from the manifest's first chapter.
+			Assert.Contains("  /root/Main/PuzzleSelect/ChapterButtonLabel: Chapter 1", GD.LogLines);
+			Assert.Contains("  /root/Main/PuzzleSelect/ChapterProgressLabel: 0 of 3 solved", GD.LogLines);
 		}
 
 		[Fact]
