@@ -87,15 +87,16 @@ namespace ColorMatch.Util.Analytics.Amplitude
             var body = JsonConvert.SerializeObject(new { api_key = apiKey, events = events },
                 new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore });
 
-            return Task.Run(() => PostAsync(body, events.Count));
+            var endpoint = Endpoint;
+            return Task.Run(() => PostAsync(endpoint, body, events.Count));
         }
 
-        private async Task PostAsync(string body, int count)
+        private async Task PostAsync(string endpoint, string body, int count)
         {
             try
             {
                 using (var content = new StringContent(body, Encoding.UTF8, "application/json"))
-                using (var response = await client.PostAsync(Endpoint, content))
+                using (var response = await client.PostAsync(endpoint, content))
                 {
                     if (!response.IsSuccessStatusCode)
                     {
@@ -105,7 +106,7 @@ namespace ColorMatch.Util.Analytics.Amplitude
             }
             catch (Exception e)
             {
-                GD.PushWarning($"Unable to send {count} analytics events to Amplitude at '{Endpoint}' ({e.Message}).");
+                GD.PushWarning($"Unable to send {count} analytics events to Amplitude at '{endpoint}' ({e.Message}).");
             }
         }
     }
