@@ -198,11 +198,6 @@ namespace Godot {
 		}
 	}
 
-	public class VBoxContainer : BoxContainer {
-		public VBoxContainer() : base(true) {
-		}
-	}
-
 	/// <summary>Fits each child to its rect less the margin_* constants.</summary>
 	public class MarginContainer : Container {
 		private Rect2 Inner() {

@@ -70,34 +70,6 @@ namespace Godot {
 		}
 	}
 
-	public class InputEventMouseMotion : InputEventMouse {
-		public Vector2 Relative { get; set; }
-
-		internal override InputEvent XformedBy(Xform xform) {
-			var e = (InputEventMouseMotion)base.XformedBy(xform);
-			e.Relative = xform.ApplyBasis(Relative);
-			return e;
-		}
-	}
-
-	public class InputEventScreenTouch : InputEvent {
-		public int Index { get; set; }
-		public Vector2 Position { get; set; }
-		public bool Pressed { get; set; }
-
-		public override bool IsPressed() {
-			return Pressed;
-		}
-
-		internal override InputEvent XformedBy(Xform xform) {
-			var e = (InputEventScreenTouch)MemberwiseClone();
-			e.Position = xform.Apply(Position);
-			return e;
-		}
-
-		internal override Vector2? PointerPosition => Position;
-	}
-
 	public class InputEventScreenDrag : InputEvent {
 		public int Index { get; set; }
 		public Vector2 Position { get; set; }

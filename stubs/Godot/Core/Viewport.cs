@@ -98,7 +98,7 @@ namespace Godot {
 			if (position == null) {
 				return;
 			}
-			bool press = ev is InputEventMouseButton || ev is InputEventScreenTouch;
+			bool press = ev is InputEventMouseButton;
 			Control target;
 			if (press && ev.IsPressed()) {
 				target = FindControlAt(position.Value);
