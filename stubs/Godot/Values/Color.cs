@@ -95,26 +95,6 @@ namespace Godot {
 			}
 		}
 
-		public int r8 {
-			get { return (int)Math.Round(r * 255.0f); }
-			set { r = value / 255.0f; }
-		}
-
-		public int g8 {
-			get { return (int)Math.Round(g * 255.0f); }
-			set { g = value / 255.0f; }
-		}
-
-		public int b8 {
-			get { return (int)Math.Round(b * 255.0f); }
-			set { b = value / 255.0f; }
-		}
-
-		public int a8 {
-			get { return (int)Math.Round(a * 255.0f); }
-			set { a = value / 255.0f; }
-		}
-
 		public float h {
 			get {
 				float max = Math.Max(r, Math.Max(g, b));

@@ -21,22 +21,6 @@ namespace Godot {
 			return Math.Abs(s);
 		}
 
-		public static float Acos(float s) {
-			return (float)Math.Acos(s);
-		}
-
-		public static float Asin(float s) {
-			return (float)Math.Asin(s);
-		}
-
-		public static float Atan(float s) {
-			return (float)Math.Atan(s);
-		}
-
-		public static float Atan2(float y, float x) {
-			return (float)Math.Atan2(y, x);
-		}
-
 		public static float Ceil(float s) {
 			return (float)Math.Ceiling(s);
 		}
@@ -158,27 +142,6 @@ namespace Godot {
 
 		public static float Sqrt(float s) {
 			return (float)Math.Sqrt(s);
-		}
-
-		public static float Stepify(float s, float step) {
-			if (step != 0f) {
-				return Floor(s / step + 0.5f) * step;
-			}
-			return s;
-		}
-
-		public static float Tan(float s) {
-			return (float)Math.Tan(s);
-		}
-
-		public static int Wrap(int value, int min, int max) {
-			int range = max - min;
-			return range == 0 ? min : min + ((value - min) % range + range) % range;
-		}
-
-		public static float Wrap(float value, float min, float max) {
-			float range = max - min;
-			return IsZeroApprox(range) ? min : min + PosMod(value - min, range);
 		}
 	}
 }

@@ -70,10 +70,6 @@ namespace Godot {
 			return expanded;
 		}
 
-		public float GetArea() {
-			return _size.x * _size.y;
-		}
-
 		public bool HasNoArea() {
 			return _size.x <= 0 || _size.y <= 0;
 		}
@@ -90,37 +86,6 @@ namespace Godot {
 			}
 			if (point.y >= _position.y + _size.y) {
 				return false;
-			}
-			return true;
-		}
-
-		public bool Intersects(Rect2 b, bool includeBorders = false) {
-			if (includeBorders) {
-				if (_position.x > b._position.x + b._size.x) {
-					return false;
-				}
-				if (_position.x + _size.x < b._position.x) {
-					return false;
-				}
-				if (_position.y > b._position.y + b._size.y) {
-					return false;
-				}
-				if (_position.y + _size.y < b._position.y) {
-					return false;
-				}
-			} else {
-				if (_position.x >= b._position.x + b._size.x) {
-					return false;
-				}
-				if (_position.x + _size.x <= b._position.x) {
-					return false;
-				}
-				if (_position.y >= b._position.y + b._size.y) {
-					return false;
-				}
-				if (_position.y + _size.y <= b._position.y) {
-					return false;
-				}
 			}
 			return true;
 		}
