@@ -77,7 +77,7 @@ namespace ColorMatch.UI.Designer.Generators.Pin.Hex
             bool xInter = FindMultiples(xMax - 1, true).Count() >= 1;
             bool yInter = FindMultiples(yMax - 1, false).Count() >= 1;
 
-            return xInter || yInter;
+            return xInter && yInter;
         }
     }
 }
