@@ -34,8 +34,8 @@ namespace ColorMatch.Tests
 			var generator = new DefinitionGenerator();
 			var pool = new NodePool<MatchShapeBase>(500, typeof(MatchShape));
 			// Rect sizes as typed in the form; Hex sizes as ChapterDesigner makes them (odd width, height 2w + 3, + 2 from 9),
-			// and one typed in PuzzleDesigner with too few rows for FrequencyLayout's row intervals.
-			var sizes = new[] { (Layout.Rect, 4, 5), (Layout.Rect, 5, 7), (Layout.Rect, 7, 9), (Layout.Hex, 5, 13), (Layout.Hex, 7, 17), (Layout.Hex, 9, 23), (Layout.Hex, 7, 9) };
+			// and ones typed in PuzzleDesigner with too few columns or rows for FrequencyLayout's intervals.
+			var sizes = new[] { (Layout.Rect, 4, 5), (Layout.Rect, 5, 7), (Layout.Rect, 7, 9), (Layout.Rect, 2, 5), (Layout.Hex, 5, 13), (Layout.Hex, 7, 17), (Layout.Hex, 9, 23), (Layout.Hex, 7, 9) };
 			MatchAreaDesigner area = null;
 			foreach (var (layout, width, height) in sizes)
 			{

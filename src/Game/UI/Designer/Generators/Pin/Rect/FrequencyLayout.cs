@@ -61,7 +61,8 @@ namespace ColorMatch.UI.Designer.Generators.Pin.Rect
 
         public override bool Compatible(int width, int height)
         {
-            return FindMultiples(width - 1).Count() > 1 || FindMultiples(height - 1).Count() > 1;
+            return FindMultiples(width - 1).Any() && FindMultiples(height - 1).Any()
+                && (FindMultiples(width - 1).Count() > 1 || FindMultiples(height - 1).Count() > 1);
         }
     }
 }
