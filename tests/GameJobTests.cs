@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using ColorMatch.Data;
 using ColorMatch.Game;
+using ColorMatch.UI;
 using ColorMatch.UI.GameArea;
 using ColorMatch.UI.PuzzleSelect;
 using ColorMatch.Util;
@@ -205,6 +206,22 @@ namespace ColorMatch.Tests
 			program.Step(1);
 			var cards = Program.Field<PuzzleSelectScroller>(select, "scrollArea").GetChild(0).GetChildren().Cast<PuzzleSelectItem>();
 			Assert.Equal(Enumerable.Range(4, 20), cards.Select(c => c.PuzzleDefinition.Id));
+
+			// A swipe throws the cards; at 144 frames a second (under 8 ms a frame) they still move and settle on one.
+			var scroller = Program.Field<PuzzleSelectScroller>(select, "scrollArea");
+			var start = scroller.RectSize / 2;
+			scroller._GuiInput(new InputEventMouseButton { Position = start, Pressed = true, ButtonIndex = (int)ButtonList.Left });
+			for (var i = 1; i <= 5; i++)
+			{
+				scroller._GuiInput(new InputEventScreenDrag { Position = start - new Vector2(60 * i, 0), Relative = new Vector2(-60, 0) });
+			}
+			scroller._GuiInput(new InputEventMouseButton { Position = start - new Vector2(300, 0), Pressed = false, ButtonIndex = (int)ButtonList.Left });
+			for (var i = 0; i < 3 * 144; i++)
+			{
+				program.Tree.Step(1f / 144);
+			}
+			Assert.Equal(0f, Program.Field<float>(scroller, "throwForce"));
+			Assert.True(select.FocusedItem.PuzzleDefinition.Id > 4);
 		}
 
 		[Fact]
@@ -297,6 +314,11 @@ namespace ColorMatch.Tests
 			program.Press(Program.Field<Button>(game, "menuButton"));
 			program.Step(0.5f);
 			program.Back();
+			// Opened again while it is still closing: it stays open and the back request still closes it.
+			program.Press(Program.Field<Button>(game, "menuButton"));
+			program.Step(0.5f);
+			Assert.True(menu.IsOpen && menu.Visible);
+			program.Back();
 			program.Step(0.5f);
 			Assert.False(menu.IsOpen);
 			Assert.True(game.Visible);
@@ -318,6 +340,16 @@ namespace ColorMatch.Tests
 			Assert.False(program.Tree.QuitRequested);
 			program.Back();
 			Assert.True(program.Tree.QuitRequested);
+
+			// A quick popup shown without cancel text is confirmed by the back request.
+			var quick = PackedSceneResolver.Singleton.Value.Instance<PopupQuick>();
+			quick.Init("Message", "OK");
+			program.Main.AddChild(quick);
+			quick.PopupCenteredTransition();
+			var confirmed = quick.ToSignal(quick, nameof(Popup2.Confirmed));
+			program.Step(1);
+			program.Back();
+			Assert.True(confirmed.IsCompleted);
 		}
 	}
 }

@@ -352,7 +352,7 @@ namespace ColorMatch.UI.PuzzleSelect {
             if (throwForce != 0) {
                 // we want to normalize this effect based on the process delta
                 // the throw function updates are based on a target rate of 60fps
-                var updates = Mathf.Round(delta / 0.016f);
+                var updates = Mathf.Max(1, Mathf.Round(delta / 0.016f));
                 for(int i=0; i<updates; i++) {
                     throwElapsedDeltas += 0.016f;
                     var throwProcessDelta = throwElapsedDeltas / 0.016f;

@@ -42,6 +42,10 @@ namespace ColorMatch.UI.GameArea
       if (!IsOpen)
       {
         transitionTween.RemoveAll();
+        if (transitionTween.IsConnected("tween_all_completed", this, nameof(OnTransitionCloseCompleted)))
+        {
+          transitionTween.Disconnect("tween_all_completed", this, nameof(OnTransitionCloseCompleted));
+        }
         const float speed = 0.3f;
         transitionTween.InterpolateProperty(this, "rect_position", RectPosition, new Vector2(0, 0), speed, Tween.TransitionType.Sine, Tween.EaseType.Out);
         transitionTween.Start();

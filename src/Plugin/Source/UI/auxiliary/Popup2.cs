@@ -47,7 +47,7 @@ namespace ColorMatch.UI
             {
                 ((Button)cancelButton).Connect("pressed", this, nameof(OnCancelButtonPressed));
             }
-            this.hasCancelButton = cancelButton != null;
+            this.hasCancelButton = cancelButton != null && ((Button)cancelButton).Visible;
 
             confirmSound = FindNode("ConfirmSound", recursive: true, owned: true) as AudioStreamPlayer;
             buttonSound = FindNode("ButtonSound", recursive: true, owned: true) as AudioStreamPlayer;
