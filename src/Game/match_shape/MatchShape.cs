@@ -13,7 +13,7 @@ namespace ColorMatch.Game
         [Signal] public delegate void Interacted(MatchShape matchShape);
         [Signal] public delegate void Selected(MatchShape matchShape);
         [Signal] public delegate void Dropped(MatchShape matchShape, Vector2 startPosition, Vector2 endPosition, IEnumerable<Node2D> collisions);
-        [Signal] public delegate void Hidden(MatchShape matchShape);
+        [Signal] public delegate void Hidden();
         protected static float ScaleDuringDrag = 1.25f;
         protected static float ScaleSelected = 1.28f;
 

@@ -53,11 +53,9 @@ namespace ColorMatch.Game.Layout
                 Mathf.Max(height - 1, 1) * tileSize.y
             );
 
-            // ColorChildrenWithinRect blends its 2nd and 5th colours along y at the left edge,
-            // its 3rd and 4th along y at the right edge, then the two along x. So, clockwise from the top left:
-            // top left = 2nd, top right = 3rd, bottom right = 4th, bottom left = 5th.
+            // The colour points go clockwise from the top left: top left, top right, bottom right, bottom left.
             var colors = puzzleDefinition.ColorPoints;
-            ColorChildrenWithinRect(area, colors[0], colors[1], colors[2], colors[3]);
+            ColorChildrenWithinRect(area, colors[0], colors[3], colors[2], colors[1]);
 
             // The blend reaches the far corners as a + (b - a) * 1, which can be off from b in the last bit:
             // the corner tiles take their corner's colour exactly. With a single row or column two corners
