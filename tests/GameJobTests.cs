@@ -204,11 +204,11 @@ namespace ColorMatch.Tests
 			program.Step(3);
 			program.Press(items[1]);
 			program.Step(1);
-			var cards = Program.Field<PuzzleSelectScroller>(select, "scrollArea").GetChild(0).GetChildren().Cast<PuzzleSelectItem>();
+			var scroller = Program.Field<PuzzleSelectScroller>(select, "scrollArea");
+			var cards = scroller.GetChild(0).GetChildren().Cast<PuzzleSelectItem>();
 			Assert.Equal(Enumerable.Range(4, 20), cards.Select(c => c.PuzzleDefinition.Id));
 
 			// A swipe throws the cards; at 144 frames a second (under 8 ms a frame) they still move and settle on one.
-			var scroller = Program.Field<PuzzleSelectScroller>(select, "scrollArea");
 			var start = scroller.RectSize / 2;
 			scroller._GuiInput(new InputEventMouseButton { Position = start, Pressed = true, ButtonIndex = (int)ButtonList.Left });
 			for (var i = 1; i <= 5; i++)

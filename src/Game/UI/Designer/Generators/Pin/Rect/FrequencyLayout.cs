@@ -61,8 +61,10 @@ namespace ColorMatch.UI.Designer.Generators.Pin.Rect
 
         public override bool Compatible(int width, int height)
         {
-            return FindMultiples(width - 1).Any() && FindMultiples(height - 1).Any()
-                && (FindMultiples(width - 1).Count() > 1 || FindMultiples(height - 1).Count() > 1);
+            int xOpts = FindMultiples(width - 1).Count();
+            int yOpts = FindMultiples(height - 1).Count();
+
+            return xOpts >= 1 && yOpts >= 1 && (xOpts > 1 || yOpts > 1);
         }
     }
 }
