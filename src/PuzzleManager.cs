@@ -76,20 +76,16 @@ namespace ColorMatch
 
         protected virtual JsonSerializerSettings GetCustomSerializerSettings()
         {
-            var jsonSettings = new JsonSerializerSettings
+            return new JsonSerializerSettings
             {
                 ContractResolver = new CamelCasePropertyNamesContractResolver(),
                 Converters = new[] { new ColorJsonConverter() }
             };
-
-            return jsonSettings;
         }
 
 
         public void OnManifestDeserializationError(object sender, ErrorEventArgs errorArgs)
         {
-            string errorMsg = errorArgs.ErrorContext.Error.Message;
-
             errorArgs.ErrorContext.Handled = true;
 
             GD.PushError(string.Format("Error loading manifest at {0} ({1})", errorArgs.ErrorContext.Path, errorArgs.ErrorContext.Error.Message));

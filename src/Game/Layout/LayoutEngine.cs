@@ -150,11 +150,10 @@ namespace ColorMatch.Game.Layout
                     var shape = (MatchShapeBase)child;
                     foreach (var triangle in triangles)
                     {
-                        var t = triangle;
-                        var bary = GetBarycentricCoordinates(shape.Position, t.A.Position, t.B.Position, t.C.Position);
+                        var bary = GetBarycentricCoordinates(shape.Position, triangle.A.Position, triangle.B.Position, triangle.C.Position);
                         if (bary != null)
                         {
-                            shape.Color = ColorFromBarycentricCoordinates(t, (Vector3)bary);
+                            shape.Color = ColorFromBarycentricCoordinates(triangle, (Vector3)bary);
                             break;
                         }
                     }

@@ -356,8 +356,7 @@ namespace ColorMatch.UI.Designer
 
         private void OnHsvMenuButtonPressed()
         {
-            bool vis = !hsvDropDown.Visible;
-            hsvDropDown.Visible = vis;
+            hsvDropDown.Visible = !hsvDropDown.Visible;
         }
 
         private void OnSaveButtonPressed()

@@ -119,7 +119,7 @@ namespace ColorMatch.UI.PuzzleSelect
                 // First the heading, which has the emblem and a hint associated with it
                 int? hintUnlockAt = persistenceManager.GetChapterLocked(chapter, puzzleManager.Chapters)
                     ? chapter.UnlockAfter
-                    : (int?)null;
+                    : null;
 
                 var unlockHint = PackedSceneResolver.Singleton.Value.Instance<ChapterSelectSeparator>();
                 unlockHint.Init(groupIcon: group.First().Chapter.Icon, unlockAt: hintUnlockAt);

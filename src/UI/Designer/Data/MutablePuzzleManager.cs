@@ -75,7 +75,7 @@ namespace ColorMatch.UI.Designer.Data
         definition.ColorPoints,
         definition.PinnedIndexes);
 
-      return (PuzzleDefinition)existing;
+      return existing;
     }
 
     public void AddNewPuzzle(MutableChapterDefinition chapter, MutablePuzzleDefinition definition)
@@ -85,8 +85,8 @@ namespace ColorMatch.UI.Designer.Data
 
       chapter.AddPuzzle(definition);
 
-      puzzlesByIdMap.Add(definition.Id, (PuzzleDefinition)definition);
-      chapterByPuzzleIdMap.Add(definition.Id, (ChapterDefinition)chapter);
+      puzzlesByIdMap.Add(definition.Id, definition);
+      chapterByPuzzleIdMap.Add(definition.Id, chapter);
     }
 
     public void AddNewChapter(MutableChapterDefinition chapter)

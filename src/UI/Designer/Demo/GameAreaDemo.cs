@@ -26,7 +26,7 @@ namespace ColorMatch.UI.Designer.Demo
       // to handle the animation within itself
       base.Init(persistenceManager, null);
 
-      (topBorderArea as CanvasItem).Visible = (bottomBorderArea as CanvasItem).Visible = false;
+      topBorderArea.Visible = bottomBorderArea.Visible = false;
     }
 
     public async void Demo()

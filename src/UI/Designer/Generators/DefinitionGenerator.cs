@@ -27,10 +27,8 @@ namespace ColorMatch.UI.Designer.Generators
                 colors = colorGenerator.GenerateRandom(layout, width, height);
             }
             var pinnedIndexes = pinnedGenerator.GenerateRandom(layout, width, height);
-            PuzzleDefinition defintion = new PuzzleDefinition(
+            return new PuzzleDefinition(
                 id, layout, width, height, colors, pinnedIndexes);
-
-            return defintion;
         }
     }
 }

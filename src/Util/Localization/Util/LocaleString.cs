@@ -50,9 +50,7 @@ namespace ColorMatch.Util.Localization.Util
             // An invariant culture has no name to convert, so we fall back to "en"
             while (!ci.Equals(CultureInfo.InvariantCulture))
             {
-                string canonId = ci.Name.Replace('-', '_');
-
-                return canonId;
+                return ci.Name.Replace('-', '_');
             }
 
             return "en";
