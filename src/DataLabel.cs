@@ -98,11 +98,11 @@ public sealed class DataLabel : DataLabelBase {
 
 		// If we need to check for plural, then change the format string
 		if (!string.IsNullOrEmpty(PluralKey) && !string.IsNullOrEmpty(TextPlural) &&
-			placeholderValues.TryGetValue(PluralKey, out var other) && IsNumericTypeForPlural(other)) {
-			if (other is ulong && (ulong)other > long.MaxValue) {
-				other = long.MaxValue;
+			placeholderValues.TryGetValue(PluralKey, out var pluralData) && IsNumericTypeForPlural(pluralData)) {
+			if (pluralData is ulong && (ulong)pluralData > long.MaxValue) {
+				pluralData = long.MaxValue;
 			}
-			var pluralValue = Convert.ToInt64(other);
+			var pluralValue = Convert.ToInt64(pluralData);
 
 			if (gettextCatalogs == null) {
 				// When not using gettext catalogs, be more forgiving, as developers might
@@ -185,10 +185,10 @@ public sealed class DataLabel : DataLabelBase {
 
 	protected override (bool, string) ValidateData() {
 		if (!string.IsNullOrEmpty(PluralKey)) {
-			if (!placeholderValues.TryGetValue(PluralKey, out var other)) {
+			if (!placeholderValues.TryGetValue(PluralKey, out var pluralData)) {
 				return (false, $"Data for PluralKey placeholder '{PluralKey}' has not been set.");
-			} else if (!IsNumericTypeForPlural(other)) {
-				return (false, $"Data for PluralKey placeholder '{PluralKey}' is not an integer type (found {other.GetType()}).");
+			} else if (!IsNumericTypeForPlural(pluralData)) {
+				return (false, $"Data for PluralKey placeholder '{PluralKey}' is not an integer type (found {pluralData.GetType()}).");
 			}
 		}
 

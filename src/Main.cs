@@ -227,8 +227,8 @@ namespace ColorMatch {
 						}
 
 						// If we have locked chapters still, scroll to the first incomplete chapter
-						var firstNotComplete = puzzleManager.Chapters.Where(c => !persistenceManager.GetChapterCompleted(c));
-						puzzleSelect.TransitionToChapter(firstNotComplete.First());
+						var incompleteChapters = puzzleManager.Chapters.Where(c => !persistenceManager.GetChapterCompleted(c));
+						puzzleSelect.TransitionToChapter(incompleteChapters.First());
 						return;
 					}
 

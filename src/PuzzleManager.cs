@@ -106,10 +106,10 @@ namespace ColorMatch
 
         public ChapterDefinition GetChapterByPuzzle(PuzzleDefinition def)
         {
-            if (!chapterByPuzzleIdMap.TryGetValue(def.Id, out var puzzle))
+            if (!chapterByPuzzleIdMap.TryGetValue(def.Id, out var chapter))
                 throw new ArgumentOutOfRangeException(string.Format("No chapter was found for puzzle Id {0}", def.Id));
 
-            return puzzle;
+            return chapter;
         }
 
 

@@ -64,15 +64,15 @@ namespace ColorMatch.Game
                 throw new ArgumentException($"MatchArea requires an object pool with MatchShape concrete type (got '{shapePool.ConcreteType}')");
             }
 
-            var dic = base.CreateChildren(definition, shapePool);
-            foreach(MatchShapeBase child in dic.Keys)
+            var shapePositions = base.CreateChildren(definition, shapePool);
+            foreach(MatchShapeBase child in shapePositions.Keys)
             {
                 child.Connect(nameof(MatchShape.Interacted), this, nameof(OnMatchShapeInteracted));
                 child.Connect(nameof(MatchShape.Selected), this, nameof(OnMatchShapeSelected));
                 child.Connect(nameof(MatchShape.Dropped), this, nameof(OnMatchShapeDropped));
             }
 
-            return dic;
+            return shapePositions;
         }
 
         private void MoveToTopDrawOrder(MatchShapeBase matchShape)

@@ -36,13 +36,13 @@ namespace ColorMatch.Game
 
             var rnd = new System.Random();
 
-            var shapesToShuffle = positionMap.Values.Where(msp => !msp.MatchShape.Pinned).OrderBy(msp => msp.TargetPosition.y).ThenBy(msp => msp.TargetPosition.x).ToList();
-            var shapeCount = shapesToShuffle.Count();
-            var shapesByPosition = shapesToShuffle.ToDictionary(msp => msp.TargetPosition);
+            var shapesToSolve = positionMap.Values.Where(msp => !msp.MatchShape.Pinned).OrderBy(msp => msp.TargetPosition.y).ThenBy(msp => msp.TargetPosition.x).ToList();
+            var shapeCount = shapesToSolve.Count();
+            var shapesByPosition = shapesToSolve.ToDictionary(msp => msp.TargetPosition);
             
             for(int idx = 0; idx < shapeCount; idx++)
             {
-                var msp = shapesToShuffle[idx];
+                var msp = shapesToSolve[idx];
                 if (msp.Position == msp.TargetPosition)
                     continue;
 
@@ -58,11 +58,11 @@ namespace ColorMatch.Game
                 float speed = (moveShapeSpeed * 0.6f + (float)rnd.NextDouble() * (moveShapeSpeed * 0.4f));
                 float time = source.Position.DistanceTo(target.Position) / speed * delayMod;
 
-                var offscreen = target.Position - (target.Bounds * 0.25f)
+                var nearTarget = target.Position - (target.Bounds * 0.25f)
                     + (target.Bounds * ((float)rnd.NextDouble() * 0.5f));
 
                 solveTween.RemoveAll();
-                solveTween.InterpolateProperty(source, "position", source.Position, offscreen, time, Tween.TransitionType.Quad, Tween.EaseType.InOut);
+                solveTween.InterpolateProperty(source, "position", source.Position, nearTarget, time, Tween.TransitionType.Quad, Tween.EaseType.InOut);
                 solveTween.Start();
 
                 await ToSignal(solveTween, "tween_all_completed");

@@ -9,17 +9,17 @@ namespace ColorMatch.Util
 		// Satisfy need to query children of given type that are loosely coupled
 		public static Array<Node> GetChildrenByType(this Node node, Type t)
 		{
-			var myarray = new Array<Node>();
+			var matches = new Array<Node>();
 			int childCount = node.GetChildCount();
 			for (int i = 0; i < childCount; i++)
 			{
 				var c = node.GetChild(i);
 				if (c.GetType() == t)
 				{
-					myarray.Add(c);
+					matches.Add(c);
 				}
 			}
-			return myarray;
+			return matches;
 		}
 	}
 }

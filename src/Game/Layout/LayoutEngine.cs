@@ -89,9 +89,9 @@ namespace ColorMatch.Game.Layout
                     && shape.Position.x <= area.End.x
                     && shape.Position.y <= area.End.y
                 ) {
-                    var colourRect = ColorFromGradientDistance(cTopLeft, cBottomLeft, area.Size.y, shape.Position.y - area.Position.y);
-                    var colourRectRight = ColorFromGradientDistance(cTopRight, cBottomRight, area.Size.y, shape.Position.y - area.Position.y);
-                    shape.Color = ColorFromGradientDistance(colourRect, colourRectRight, area.Size.x, shape.Position.x - area.Position.x);
+                    var colourLeft = ColorFromGradientDistance(cTopLeft, cBottomLeft, area.Size.y, shape.Position.y - area.Position.y);
+                    var colourRight = ColorFromGradientDistance(cTopRight, cBottomRight, area.Size.y, shape.Position.y - area.Position.y);
+                    shape.Color = ColorFromGradientDistance(colourLeft, colourRight, area.Size.x, shape.Position.x - area.Position.x);
                 }
             }
         }

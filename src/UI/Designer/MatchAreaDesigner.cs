@@ -16,12 +16,12 @@ namespace ColorMatch.UI.Designer
     protected override Dictionary<MatchShapeBase, MatchShapePosition> CreateChildren(PuzzleDefinition definition,
       NodePool<MatchShapeBase> shapePool)
     {
-      var dict = base.CreateChildren(definition, shapePool);
-      foreach (var matchShape in dict.Keys)
+      var shapePositions = base.CreateChildren(definition, shapePool);
+      foreach (var matchShape in shapePositions.Keys)
       {
         ((MatchShape)matchShape).CanDrag = false;
       }
-      return dict;
+      return shapePositions;
     }
 
     [Signal]

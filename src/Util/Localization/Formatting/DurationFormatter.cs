@@ -59,25 +59,25 @@ namespace ColorMatch.Util.Localization.Formatting
                 // Implies a year-min is 1y, implies a day-max, month-min '2M'
                 var formatterParser = new Regex(@"^([0-9]+)(?'Max'y|M|w|d|h|m|s|f)?(?'Min'y|M|w|d|h|m|s|f)?$");
 
-                var matches = formatterParser.Match(formatOptions);
-                if (matches.Success)
+                var match = formatterParser.Match(formatOptions);
+                if (match.Success)
                 {
-                    count = int.Parse(matches.Groups[1].Value);
+                    count = int.Parse(match.Groups[1].Value);
 
                     // Max and Min are optional (Implies unlimited max/min if unspecified)
-                    if (matches.Groups["Max"].Length > 0)
+                    if (match.Groups["Max"].Length > 0)
                     {
-                        max = FromFormatCode(matches.Groups["Max"].Value[0], formattingInfo);
+                        max = FromFormatCode(match.Groups["Max"].Value[0], formattingInfo);
 
                         // Min optional (Implies no min if undefined)
-                        if (matches.Groups["Min"].Length > 0)
+                        if (match.Groups["Min"].Length > 0)
                         {
-                            min = FromFormatCode(matches.Groups["Min"].Value[0], formattingInfo);
+                            min = FromFormatCode(match.Groups["Min"].Value[0], formattingInfo);
                         }
 
                         if (max < min)
                         {
-                            if (matches.Groups["Min"].Length == 0)
+                            if (match.Groups["Min"].Length == 0)
                             {
                                 min = max;
                             }
