@@ -68,11 +68,11 @@ namespace ColorMatch.UI
             this.transitionTween.RemoveAll();
 
             float duration = 0.45f;
-            float endYPos = this.GetViewportRect().Size.y;
+            float startYPos = this.GetViewportRect().Size.y;
 
             this.transitionTween.InterpolateProperty(
                 this, "rect_position",
-                new Vector2(position.x, endYPos), position, duration,
+                new Vector2(position.x, startYPos), position, duration,
                 Tween.TransitionType.Quart, Tween.EaseType.Out, 0f
             );
 
@@ -86,7 +86,7 @@ namespace ColorMatch.UI
             this.transitionTween.Start();
 
             // Start the menu offscreen
-            this.RectPosition = new Vector2(position.x, endYPos);
+            this.RectPosition = new Vector2(position.x, startYPos);
 
             if (confirmSound != null)
             {

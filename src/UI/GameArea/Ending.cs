@@ -233,7 +233,7 @@ namespace ColorMatch.UI.GameArea
                 this.pool = new NodePool<MatchShapeBase>(5800, typeof(MatchShape));
             }
             var animationTime = 12f;
-            var matchAreas = this.puzzleManager.Chapters.SelectMany(c => c.Puzzles).Where(p => p.Layout == PuzzleDefinition.LayoutAlgorithm.Hex && p.Width == 7).ToList();
+            var hexPuzzles = this.puzzleManager.Chapters.SelectMany(c => c.Puzzles).Where(p => p.Layout == PuzzleDefinition.LayoutAlgorithm.Hex && p.Width == 7).ToList();
 
             var columns = 4;
             var rows = 5;
@@ -247,9 +247,9 @@ namespace ColorMatch.UI.GameArea
             var tScale = 1.2;
             var totalWidth = RectSize.x * tScale;
             var totalHeight = RectSize.y * tScale;
-            var marginX = (totalWidth - horizontalMarginHex * (columns - 1)) / columns;
-            var marginY = (totalHeight - verticalMarginHex * (rows - 1)) / rows;
-            var areaSize = new Vector2((float)marginX, (float)marginY);
+            var areaWidth = (totalWidth - horizontalMarginHex * (columns - 1)) / columns;
+            var areaHeight = (totalHeight - verticalMarginHex * (rows - 1)) / rows;
+            var areaSize = new Vector2((float)areaWidth, (float)areaHeight);
             var rootContainer = new Godot.Node2D();
             rootContainer.Position = this.RectSize / 2;
             this.animationArea.AddChild(rootContainer);
@@ -264,9 +264,9 @@ namespace ColorMatch.UI.GameArea
             {
                 for (var col = 0; col < columns; col++)
                 {
-                    var index = random.Next(0, matchAreas.Count());
-                    var puzzle = matchAreas[index];
-                    matchAreas.RemoveAt(index);
+                    var index = random.Next(0, hexPuzzles.Count());
+                    var puzzle = hexPuzzles[index];
+                    hexPuzzles.RemoveAt(index);
                     var matchArea = new MatchAreaDemo(puzzle, pool);
                     matchArea.Size = areaSize;
 
@@ -376,8 +376,8 @@ namespace ColorMatch.UI.GameArea
             // Ensure match area outlines connect on Hex layout
             var verticalMargin = chapter.Puzzles[0].Layout == PuzzleDefinition.LayoutAlgorithm.Hex ? 32f : horizontalMargin;
             var containerHeight = this.RectSize.y * 0.9f;
-            var marginY = (containerHeight - verticalMargin * (rows - 1)) / rows;
-            var marginX = this.RectSize.x / this.RectSize.y * marginY;
+            var areaHeight = (containerHeight - verticalMargin * (rows - 1)) / rows;
+            var areaWidth = this.RectSize.x / this.RectSize.y * areaHeight;
 
             this.animateChapterContainer = new Godot.Node2D();
             this.animationArea.AddChild(this.animateChapterContainer);
@@ -394,10 +394,10 @@ namespace ColorMatch.UI.GameArea
                     var puzzle = puzzleOrder[index];
                     puzzleOrder.RemoveAt(index);
                     var matchArea = new MatchAreaDemo(puzzle, this.pool);
-                    matchArea.Size = new Vector2(marginX, marginY);
-                    matchArea.Position = new Vector2(col * (marginX + horizontalMargin) +
-                                                     (row % 2 == 1 ? marginX / 2f : 0),
-                                                    row * (marginY + verticalMargin));
+                    matchArea.Size = new Vector2(areaWidth, areaHeight);
+                    matchArea.Position = new Vector2(col * (areaWidth + horizontalMargin) +
+                                                     (row % 2 == 1 ? areaWidth / 2f : 0),
+                                                    row * (areaHeight + verticalMargin));
                     // Start local matchAreas hidden. We will enable them as the
                     // container scaling would overflow the local container.
                     matchArea.Modulate = new Color(1, 1, 1, 0.75f);
@@ -407,14 +407,14 @@ namespace ColorMatch.UI.GameArea
             }
 
             this.puzzleTween.RemoveAll();
-            var animateX = (this.RectSize.x - (columns * marginX + horizontalMargin * (columns - 1) + marginX / 2)) / 2;
+            var animateX = (this.RectSize.x - (columns * areaWidth + horizontalMargin * (columns - 1) + areaWidth / 2)) / 2;
             var animateY = (this.RectSize.y - containerHeight) / 2;
             var defaultPosition = new Vector2(animateX, animateY);
             this.animateChapterContainer.Position = defaultPosition;
             // Only animate if the overflow won't cause negative empty space in the right
             if (animateX < 1f)
             {
-                var destPosition = new Vector2(animateX - marginX * 2, animateY);
+                var destPosition = new Vector2(animateX - areaWidth * 2, animateY);
                 this.puzzleTween.InterpolateProperty(this.animateChapterContainer, new NodePath("position"), defaultPosition,
                     destPosition, animationTime, Tween.TransitionType.Linear, Tween.EaseType.InOut);
             }
@@ -459,12 +459,12 @@ namespace ColorMatch.UI.GameArea
 
         private void AnimateChapterSubsetStep(Godot.Object obj, Godot.NodePath key, float elapsed, Godot.Object value)
         {
-            var animateIndex = new HashSet<MatchArea>(this.puzzleAnimateOrder);
+            var areasToReveal = new HashSet<MatchArea>(this.puzzleAnimateOrder);
             foreach (var matchArea in this.animateChapterContainer.GetChildren().OfType<MatchArea>())
             {
                 // Skip matchAreas that should be animated in the RevealStep (note that those which are finished
                 // should be removed from the list)
-                if (animateIndex.Contains(matchArea))
+                if (areasToReveal.Contains(matchArea))
                 {
                     continue;
                 }

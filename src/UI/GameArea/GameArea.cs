@@ -276,9 +276,9 @@ namespace ColorMatch.UI.GameArea
 
             // We'll use the aspect ratio of the rect to determine our target scale, but deviate when our containerMargins
             // are reached
-            var scale = targetDimensions.Size.y / targetDimensions.Size.x;
+            var aspectRatio = targetDimensions.Size.y / targetDimensions.Size.x;
             var matchAreaSize = new Vector2(RectSize.x - containerMargins.x * 2,
-                (RectSize.x - containerMargins.x * 2) * scale);
+                (RectSize.x - containerMargins.x * 2) * aspectRatio);
             var finalSize = new Vector2(matchAreaSize.x + containerMargins.x * 2,
                 matchAreaSize.y + containerMargins.y * 2 + topBorderArea.RectSize.y + bottomBorderArea.RectSize.y);
 

@@ -46,8 +46,8 @@ namespace ColorMatch.UI.GameArea
         {
           transitionTween.Disconnect("tween_all_completed", this, nameof(OnTransitionCloseCompleted));
         }
-        const float speed = 0.3f;
-        transitionTween.InterpolateProperty(this, "rect_position", RectPosition, new Vector2(0, 0), speed, Tween.TransitionType.Sine, Tween.EaseType.Out);
+        const float duration = 0.3f;
+        transitionTween.InterpolateProperty(this, "rect_position", RectPosition, new Vector2(0, 0), duration, Tween.TransitionType.Sine, Tween.EaseType.Out);
         transitionTween.Start();
         Visible = true;
         buttonSound.Play();
@@ -63,8 +63,8 @@ namespace ColorMatch.UI.GameArea
       if (IsOpen)
       {
         transitionTween.RemoveAll();
-        const float speed = 0.2f;
-        transitionTween.InterpolateProperty(this, "rect_position", RectPosition, new Vector2(0, -RectSize.y), speed, Tween.TransitionType.Linear, Tween.EaseType.In);
+        const float duration = 0.2f;
+        transitionTween.InterpolateProperty(this, "rect_position", RectPosition, new Vector2(0, -RectSize.y), duration, Tween.TransitionType.Linear, Tween.EaseType.In);
         transitionTween.Connect("tween_all_completed", this, nameof(OnTransitionCloseCompleted), null, (uint)Object.ConnectFlags.Oneshot);
         transitionTween.Start();
         buttonSound.Play();

@@ -106,7 +106,7 @@ namespace ColorMatch.UI.PuzzleSelect
             var stepLength = 0.06f; // Amount of time to stay in each vibration step
             var totalSteps = (int)(duration / stepLength);
 
-            var maxXpush = RectSize.y * 0.05f;
+            var maxPush = RectSize.y * 0.05f;
             var currAngle = 0;
             var random = new System.Random();
             var start = new Godot.Vector2(RectPosition);
@@ -115,7 +115,7 @@ namespace ColorMatch.UI.PuzzleSelect
             {
                 currAngle += random.Next(120, 210);
                 var rad = currAngle * (Mathf.Pi / 180);
-                var nextPos = new Vector2(start.x + (maxXpush * Mathf.Cos(rad)), start.y + (maxXpush * Mathf.Sin(rad)));
+                var nextPos = new Vector2(start.x + (maxPush * Mathf.Cos(rad)), start.y + (maxPush * Mathf.Sin(rad)));
                 if (i == totalSteps - 1)
                 {
                     nextPos = start;

@@ -82,10 +82,10 @@ namespace ColorMatch.UI.PuzzleSelect
 
             Enabled = true;
 
-            var firstPuzzleId = GetPuzzleIdToFocusOnStart();
+            var puzzleToFocus = GetPuzzleToFocusOnStart();
 
-            var initialChapter = puzzleManager.GetChapterByPuzzle(firstPuzzleId);
-            var initialFocusIndex = initialChapter.GetPuzzleIndexWithinChapter(firstPuzzleId);
+            var initialChapter = puzzleManager.GetChapterByPuzzle(puzzleToFocus);
+            var initialFocusIndex = initialChapter.GetPuzzleIndexWithinChapter(puzzleToFocus);
 
             PopulateForChapter(initialChapter, initialFocusIndex);
         }
@@ -126,7 +126,7 @@ namespace ColorMatch.UI.PuzzleSelect
             return puzzleSelectItem;
         }
 
-        private PuzzleDefinition GetPuzzleIdToFocusOnStart()
+        private PuzzleDefinition GetPuzzleToFocusOnStart()
         {
             ChapterDefinition currentChapter = null;
 
@@ -157,8 +157,8 @@ namespace ColorMatch.UI.PuzzleSelect
                     {
                         var indexChapterOfLastPlayed = puzzleManager.Chapters.IndexOf(chapterOfLastPlayed);
                         var nextChapter = puzzleManager.Chapters[indexChapterOfLastPlayed + 1];
-                        var hasRemainingPuzzles2 = nextChapter.Puzzles.Any(p => !persistenceManager.GetPuzzleCompleted(p.Id));
-                        if (hasRemainingPuzzles2)
+                        var nextChapterHasRemainingPuzzles = nextChapter.Puzzles.Any(p => !persistenceManager.GetPuzzleCompleted(p.Id));
+                        if (nextChapterHasRemainingPuzzles)
                         {
                             currentChapter = nextChapter;
                         }
@@ -191,9 +191,9 @@ namespace ColorMatch.UI.PuzzleSelect
             EmitSignal(nameof(PuzzleSelected), item.PuzzleDefinition, item.GetGlobalPreviewRect());
         }
 
-        private void OnPuzzleFocused(PuzzleSelectItem item, float deltaIndexFromFocused)
+        private void OnPuzzleFocused(PuzzleSelectItem item, float scrollDelta)
         {
-            if (deltaIndexFromFocused > 15f)
+            if (scrollDelta > 15f)
             {
                 swipeSound.Play();
             }

@@ -117,12 +117,12 @@ namespace ColorMatch.UI.PuzzleSelect
 
         public override void _Draw()
         {
-            var arr = new Vector2[] {
+            var points = new Vector2[] {
                 new Vector2(0,0),
                 new Vector2(size.x, size.y / 2),
                 new Vector2(0, size.y),
             };
-            this.DrawColoredPolygon(arr, this.color);
+            this.DrawColoredPolygon(points, this.color);
         }
 
         [Export]

@@ -230,7 +230,7 @@ namespace ColorMatch.UI.PuzzleSelect {
         }
 
         private void UpdateScrollPosition(float position) {
-            float lastPosition = Mathf.Abs(childrenContainer.RectPosition.x - position);
+            float scrollDelta = Mathf.Abs(childrenContainer.RectPosition.x - position);
             childrenContainer.RectPosition = new Vector2(position, childrenContainer.RectPosition.y);
 
             int nearestChildToCenterIndex = GetChildIndexNearestToVisibleCenter();
@@ -241,7 +241,7 @@ namespace ColorMatch.UI.PuzzleSelect {
 
             if (nearestChildToCenterIndex != focusItemIndex) {
                 focusItemIndex = nearestChildToCenterIndex;
-                EmitSignal("FocusedItemChanged", FocusedItem, lastPosition);
+                EmitSignal("FocusedItemChanged", FocusedItem, scrollDelta);
             }
         }
 
