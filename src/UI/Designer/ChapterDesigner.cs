@@ -146,8 +146,8 @@ namespace ColorMatch.UI.Designer
         }
 
         var def = puzzleGenerator.GenerateRandom(0, layout, width, height);
-        var gen = new MatchAreaDesigner(def, shapePool);
-        if (gen.IsDeterministic())
+        var matchArea = new MatchAreaDesigner(def, shapePool);
+        if (matchArea.IsDeterministic())
         {
           puzzles.Add(def);
         }
@@ -155,7 +155,7 @@ namespace ColorMatch.UI.Designer
         {
           i--; // go again
         }
-        gen.QueueRecycleFree();
+        matchArea.QueueRecycleFree();
 
       }
 

@@ -58,11 +58,11 @@ namespace ColorMatch.UI.Designer
       for (int i = 0; i < sortedColors.Count() - 1; i++)
       {
         Color prevColor = sortedColors[i];
-        int loop = i + 1;
+        int compareIndex = i + 1;
         Color thisColor;
         do
         {
-          thisColor = sortedColors[loop];
+          thisColor = sortedColors[compareIndex];
           if (Mathf.Abs(thisColor.r - prevColor.r) +
               Mathf.Abs(thisColor.g - prevColor.g) +
               Mathf.Abs(thisColor.b - prevColor.b) < threshold)
@@ -71,9 +71,9 @@ namespace ColorMatch.UI.Designer
             // diff too small
             return false;
           }
-          loop++;
+          compareIndex++;
 
-        } while (Mathf.Abs(thisColor.r - prevColor.r) < threshold && loop < sortedColors.Count());
+        } while (Mathf.Abs(thisColor.r - prevColor.r) < threshold && compareIndex < sortedColors.Count());
       }
       // not close enough. SUCCESS
       return true;

@@ -164,9 +164,9 @@ namespace ColorMatch.UI.Designer
                 colors = definition.ColorPoints;
             }
 
-            int nextId = definition == null ? 0 : definition.Id;
+            int puzzleId = definition == null ? 0 : definition.Id;
             PuzzleDefinition def = puzzleGenerator.GenerateRandom(
-                nextId, layout, width, height, colors);
+                puzzleId, layout, width, height, colors);
 
             try
             {
@@ -180,7 +180,7 @@ namespace ColorMatch.UI.Designer
             }
 
             lastDefValid = true;
-            saveButton.Disabled = saveButton.Disabled && nextId != 0;
+            saveButton.Disabled = saveButton.Disabled && puzzleId != 0;
         }
 
         private void OnRandomColorButtonPressed()

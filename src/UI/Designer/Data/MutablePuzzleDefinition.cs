@@ -158,10 +158,10 @@ namespace ColorMatch.UI.Designer.Data
         var tr = x == edgeLength - 1 || y < 1 ? null : grid[x + oddSpacing, y - 1];
         var br = x == edgeLength - 1 || y > Height - 2 ? null : grid[x + oddSpacing, y + 1];
         var bot = y >= Height - 2 ? null : grid[x, y + 2];
-        var bl = ((x == 0 && oddSpacing == 0) || y < 1) ? null : grid[x - 1 + oddSpacing, y - 1];
-        var tl = ((x == 0 && oddSpacing == 0) || y > Height - 2) ? null : grid[x - 1 + oddSpacing, y + 1];
+        var tl = ((x == 0 && oddSpacing == 0) || y < 1) ? null : grid[x - 1 + oddSpacing, y - 1];
+        var bl = ((x == 0 && oddSpacing == 0) || y > Height - 2) ? null : grid[x - 1 + oddSpacing, y + 1];
 
-        return new[] { top, tr, br, bot, bl, tl };
+        return new[] { top, tr, br, bot, tl, bl };
       }
 
       throw new System.NotImplementedException();

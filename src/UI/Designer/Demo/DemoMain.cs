@@ -37,7 +37,7 @@ namespace ColorMatch.UI.Designer.Demo
     {
       const int displayW = 7;
       const int displayH = 17;
-      var geomShape = new EdgeBoxLayout().Generate(displayW, displayH);
+      var pinnedIndexes = new EdgeBoxLayout().Generate(displayW, displayH);
       
       // ColorHunt https://colorhunt.co/palette/215370
       var colors = new List<Godot.Color> {
@@ -53,7 +53,7 @@ namespace ColorMatch.UI.Designer.Demo
         displayW,
         displayH,
         colors,
-        geomShape);
+        pinnedIndexes);
     }
 
     private List<PuzzleDefinition> GenerateAdditionalPreviews()

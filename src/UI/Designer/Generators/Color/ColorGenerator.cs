@@ -37,8 +37,8 @@ namespace ColorMatch.UI.Designer.Generators.Color
 
     private List<Godot.Color> NormaliseForHexLayout(IList<Godot.Color> colors, int width, int height)
     {
-      var tliColor = new Godot.Color((colors[0].r + colors[1].r) / 2, (colors[0].g + colors[1].g) / 2, (colors[0].b + colors[1].b) / 2);
-      var brColor = new Godot.Color((colors[2].r + colors[3].r) / 2, (colors[2].g + colors[3].g) / 2, (colors[2].b + colors[3].b) / 2);
+      var upperMiddleColor = new Godot.Color((colors[0].r + colors[1].r) / 2, (colors[0].g + colors[1].g) / 2, (colors[0].b + colors[1].b) / 2);
+      var lowerMiddleColor = new Godot.Color((colors[2].r + colors[3].r) / 2, (colors[2].g + colors[3].g) / 2, (colors[2].b + colors[3].b) / 2);
 
       int rowsToSpreadAround = width / 2;
       float rotateFactor = rowsToSpreadAround * 0.5f;
@@ -46,9 +46,9 @@ namespace ColorMatch.UI.Designer.Generators.Color
       int rowsAroundCenter = (height - 2 * rowsToSpreadAround) / 2;
 
       // Fourth point
-      colors.Add(ColorLinearExtrapolate(tliColor, brColor, rowsAroundCenter, -rotateFactor));
+      colors.Add(ColorLinearExtrapolate(upperMiddleColor, lowerMiddleColor, rowsAroundCenter, -rotateFactor));
       // Third point
-      colors.Add(ColorLinearExtrapolate(tliColor, brColor, rowsAroundCenter, rowsAroundCenter + rotateFactor));
+      colors.Add(ColorLinearExtrapolate(upperMiddleColor, lowerMiddleColor, rowsAroundCenter, rowsAroundCenter + rotateFactor));
 
       // Renormalise colours
       float maxVal = colors.Select(c => Mathf.Max(c.r, Mathf.Max(c.g, c.b))).Max();

@@ -46,13 +46,13 @@ namespace ColorMatch.UI.Designer.Generators.Color.Algorithm
       var text = file.GetAsText();
       file.Close();
 
-      var chapters = JsonConvert.DeserializeObject<IEnumerable<ColorHuntData>>(text);
-      if (chapters == null || !chapters.Any())
+      var palettes = JsonConvert.DeserializeObject<IEnumerable<ColorHuntData>>(text);
+      if (palettes == null || !palettes.Any())
       {
         throw new ApplicationException("ColorHuntAlgorithm got 0 Chapters after parsing data");
       }
 
-      options = chapters.Select(data => data.Colors).ToList();
+      options = palettes.Select(data => data.Colors).ToList();
     }
 
     protected class ColorHuntData

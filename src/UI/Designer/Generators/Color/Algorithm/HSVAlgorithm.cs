@@ -33,10 +33,10 @@ namespace ColorMatch.UI.Designer.Generators.Color.Algorithm
           && (random.NextDouble() <= 0.025))
       {
         //Cause a singleton pin
-        int idGenerated = random.Next(0, colors.Count);
-        float newSaturation = 0.05f + (float)random.NextDouble() * 0.22f * (colors[idGenerated]).s;
-        float newIntensity = Mathf.Clamp((colors[idGenerated]).v * (1f + (float)random.NextDouble() * 0.25f), 0f, 1f);
-        colors[idGenerated] = Godot.Color.FromHsv((colors[idGenerated]).h, newSaturation, newIntensity);
+        int colorIndex = random.Next(0, colors.Count);
+        float newSaturation = 0.05f + (float)random.NextDouble() * 0.22f * (colors[colorIndex]).s;
+        float newIntensity = Mathf.Clamp((colors[colorIndex]).v * (1f + (float)random.NextDouble() * 0.25f), 0f, 1f);
+        colors[colorIndex] = Godot.Color.FromHsv((colors[colorIndex]).h, newSaturation, newIntensity);
       }
 
       return colors;

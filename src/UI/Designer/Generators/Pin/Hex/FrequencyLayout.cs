@@ -27,19 +27,19 @@ namespace ColorMatch.UI.Designer.Generators.Pin.Hex
             int xMax = (width / 2) + 1;
             int yMax = (height - 2 * (xMax - 1)) / 2 + 1;
 
-            IList<int> xIntervalOpts = FindMultiples(xMax - 1, true);
-            IList<int> yIntervalOpts = FindMultiples(yMax - 1, false);
-            int numY = random.Next(0, Math.Max(xIntervalOpts.Count()- (useHalf ? 0 : 1), 1));
-            int numX = random.Next(0, Math.Max(yIntervalOpts.Count() - (useHalf ? 0 : 1), 1));
-            int xInterval = xIntervalOpts[numY];
-            int yInterval = yIntervalOpts[numX];
+            IList<int> xIntervalOpts = FindDivisors(xMax - 1, true);
+            IList<int> yIntervalOpts = FindDivisors(yMax - 1, false);
+            int xIntervalIndex = random.Next(0, Math.Max(xIntervalOpts.Count()- (useHalf ? 0 : 1), 1));
+            int yIntervalIndex = random.Next(0, Math.Max(yIntervalOpts.Count() - (useHalf ? 0 : 1), 1));
+            int xInterval = xIntervalOpts[xIntervalIndex];
+            int yInterval = yIntervalOpts[yIntervalIndex];
 
             int xOffset = 1 - (width / 2) % 2;
 
             for (int y = width / 2; y < height - (width / 2); y += 2) // rows
             {
-                int tMax = ((width + 1) / 2) - ((y % 2) == xOffset ? 1 : 0);
-                for (int x = 0; x < tMax; x++)
+                int maxWidth = ((width + 1) / 2) - ((y % 2) == xOffset ? 1 : 0);
+                for (int x = 0; x < maxWidth; x++)
                 {
                     if ((x % xInterval == 0) && ((y - (width / 2)) / 2 % yInterval == 0))
                     {
@@ -57,7 +57,7 @@ namespace ColorMatch.UI.Designer.Generators.Pin.Hex
             return pinIndexes;
         }
 
-        private IList<int> FindMultiples(int num, bool includeOne)
+        private IList<int> FindDivisors(int num, bool includeOne)
         {
             List<int> options = new List<int>();
             for (int i = includeOne ? 1 : 2; i <= num; i++)
@@ -74,8 +74,8 @@ namespace ColorMatch.UI.Designer.Generators.Pin.Hex
         {
             int xMax = (width / 2) + 1;
             int yMax = (height - 2 * (xMax - 1)) / 2 + 1;
-            bool xInter = FindMultiples(xMax - 1, true).Count() >= 1;
-            bool yInter = FindMultiples(yMax - 1, false).Count() >= 1;
+            bool xInter = FindDivisors(xMax - 1, true).Count() >= 1;
+            bool yInter = FindDivisors(yMax - 1, false).Count() >= 1;
 
             return xInter && yInter;
         }

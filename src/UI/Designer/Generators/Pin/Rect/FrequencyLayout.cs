@@ -23,13 +23,13 @@ namespace ColorMatch.UI.Designer.Generators.Pin.Rect
 
             bool useHalf = random.NextDouble() < 0.25;
 
-            IList<int> xIntervalOpts = FindMultiples(width - 1);
-            IList<int> yIntervalOpts = FindMultiples(height - 1);
+            IList<int> xIntervalOpts = FindDivisors(width - 1);
+            IList<int> yIntervalOpts = FindDivisors(height - 1);
 
-            var numX = random.Next(0, Math.Max(xIntervalOpts.Count() - (useHalf ? 0 : 1), 1));
-            var numY = random.Next(0, Math.Max(yIntervalOpts.Count() - (useHalf ? 0: 1), 1));
-            int xInterval = xIntervalOpts[numX];
-            int yInterval = yIntervalOpts[numY];
+            var xIntervalIndex = random.Next(0, Math.Max(xIntervalOpts.Count() - (useHalf ? 0 : 1), 1));
+            var yIntervalIndex = random.Next(0, Math.Max(yIntervalOpts.Count() - (useHalf ? 0: 1), 1));
+            int xInterval = xIntervalOpts[xIntervalIndex];
+            int yInterval = yIntervalOpts[yIntervalIndex];
 
             for (int row = 0; row < height; row++)
             {
@@ -46,7 +46,7 @@ namespace ColorMatch.UI.Designer.Generators.Pin.Rect
             return pinIndexes;
         }
 
-        private IList<int> FindMultiples(int num)
+        private IList<int> FindDivisors(int num)
         {
             List<int> options = new List<int>();
             for (int i = 2; i <= num; i++)
@@ -61,8 +61,8 @@ namespace ColorMatch.UI.Designer.Generators.Pin.Rect
 
         public override bool Compatible(int width, int height)
         {
-            int xOpts = FindMultiples(width - 1).Count();
-            int yOpts = FindMultiples(height - 1).Count();
+            int xOpts = FindDivisors(width - 1).Count();
+            int yOpts = FindDivisors(height - 1).Count();
 
             return xOpts >= 1 && yOpts >= 1 && (xOpts > 1 || yOpts > 1);
         }
