@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using Godot;
-using FileAccess = Godot.File;
 using ColorMatch.Data;
 using Newtonsoft.Json;
 using ColorMatch.Util;
@@ -30,7 +29,7 @@ namespace ColorMatch.UI.Designer.Data
 
       RotateBackup();
 
-      var file = new FileAccess();
+      var file = new File();
       var error = file.Open(PuzzleManifestFilePath, File.ModeFlags.Write);
 
       if (error != Error.Ok)

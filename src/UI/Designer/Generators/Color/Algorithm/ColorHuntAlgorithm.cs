@@ -4,7 +4,6 @@ using System.Linq;
 using ColorMatch.Data;
 using Godot;
 using Newtonsoft.Json;
-using FileAccess = Godot.File;
 
 namespace ColorMatch.UI.Designer.Generators.Color.Algorithm
 {
@@ -36,7 +35,7 @@ namespace ColorMatch.UI.Designer.Generators.Color.Algorithm
 
     private void LoadOptions()
     {
-      var file = new FileAccess();
+      var file = new File();
       var error = file.Open(ColorOptionsPath, File.ModeFlags.Read);
       if (error != Error.Ok)
       {
