@@ -31,7 +31,7 @@ namespace ColorMatch.Game
 
         public PuzzleDefinition PuzzleDefinition { get; }
 
-        protected Vector2 size = new Vector2(750, 1334);
+        protected Vector2 size = LayoutEngine.SourceDimensions;
 
         protected uint moves;
 

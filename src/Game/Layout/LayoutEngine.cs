@@ -17,7 +17,7 @@ namespace ColorMatch.Game.Layout
         /// Dimensions of the screen the level was originally designed for.
         /// Ensures the layout adjusts based on size and positions relative to this design size. 
         /// </summary>
-        protected static Vector2 SourceDimensions = new Vector2(750,1334);
+        internal static Vector2 SourceDimensions = new Vector2(750,1334);
 
         protected readonly PuzzleDefinition puzzleDefinition;
         protected Node2D container;

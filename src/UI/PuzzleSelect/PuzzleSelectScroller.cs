@@ -326,7 +326,7 @@ namespace ColorMatch.UI.PuzzleSelect {
 
             // we need to determine the approximate time it'll take to reach the nearest child index
             // by evaluating the terms of the scroll force function.
-            const float zeroThreshold = 8;
+            const float zeroThreshold = minimumThrowForce;
             int approximateTerms = (int)Math.Ceiling(Mathf.Log(zeroThreshold / Math.Abs(force)) / Mathf.Log(ThrowResistance));
             float approximateDeltaX = 0;
 
