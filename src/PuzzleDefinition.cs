@@ -99,11 +99,11 @@ namespace ColorMatch {
 
 		protected void InvalidateHash() {
 			lock (HashLock) {
-				calcuatedHash = null;
+				calculatedHash = null;
 			}
 		}
 
-		string calcuatedHash;
+		string calculatedHash;
 		/// <summary>
 		/// Returns a hex hash for this puzzle that can be used to uniquely identify it.
 		/// </summary>
@@ -111,7 +111,7 @@ namespace ColorMatch {
 		public string Hash {
 			get {
 				lock (HashLock) {
-					if (calcuatedHash == null) {
+					if (calculatedHash == null) {
 						var str = $"{Id}:{Layout}:{Width}x{Height}:{string.Join(",", ColorPoints.Select(c => c.ToHtml(false)))}:{string.Join(",", PinnedIndexes.OrderBy(p => p.x).ThenBy(p => p.y).Select(p => $"{p.x},{p.y}"))}";
 						using (var md5 = MD5.Create()) {
 							var hashBytes = md5.ComputeHash(Encoding.UTF8.GetBytes(str));
@@ -119,11 +119,11 @@ namespace ColorMatch {
 							for (var i = 0; i < hashBytes.Length; i++) {
 								sb.Append(hashBytes[i].ToString("x2"));
 							}
-							calcuatedHash = sb.ToString();
+							calculatedHash = sb.ToString();
 						}
 					}
 				}
-				return calcuatedHash;
+				return calculatedHash;
 			}
 		}
 	}

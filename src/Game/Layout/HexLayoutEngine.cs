@@ -113,7 +113,7 @@ namespace ColorMatch.Game.Layout
                 }
             }
 
-            ColorChildrenWithinTrianges(CreateColorTriangles());
+            ColorChildrenWithinTriangles(CreateColorTriangles());
 
             // Barycentric weights can be off in the last bit at a triangle's vertices:
             // the side corner tiles take their corner's colour exactly.

@@ -142,7 +142,7 @@ namespace ColorMatch.Game.Layout
         /// <summary>
         /// Colours the MatchShape children within a triangle defined by three points, using the given colour for each vertex
         /// </summary>
-        protected void ColorChildrenWithinTrianges(IEnumerable<ColorTriangle> triangles)
+        protected void ColorChildrenWithinTriangles(IEnumerable<ColorTriangle> triangles)
         {
             foreach (Node child in this.container.GetChildren()) {
                 if (child is MatchShapeBase)

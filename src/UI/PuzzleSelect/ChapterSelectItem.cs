@@ -176,7 +176,7 @@ namespace ColorMatch.UI.PuzzleSelect
         }
 
         private Tween highlightTween;
-        private void AninmateHightlight()
+        private void AnimateHighlight()
         {
             highlightTween.RemoveAll();
             var duration = 0.85f;
@@ -205,7 +205,7 @@ namespace ColorMatch.UI.PuzzleSelect
 
         private void OnUnlockAnimationCompleted()
         {
-            AninmateHightlight();
+            AnimateHighlight();
             this.lockedWrapper.Modulate = this.progressWrapper.Modulate = this.lockedBg.Modulate = new Color(1, 1, 1, 1);
             Locked = false;
         }

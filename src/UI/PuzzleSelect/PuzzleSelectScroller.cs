@@ -22,7 +22,7 @@ namespace ColorMatch.UI.PuzzleSelect {
         private LinkedList<float> touchDeltas;
         private float throwForce;
         private float throwForceAdjustment;
-        private float throwForceAdjustmentDecleration;
+        private float throwForceAdjustmentDeceleration;
         private float throwElapsedDeltas;
         private const float minimumThrowForce = 8;
         private bool isPressed;
@@ -262,15 +262,15 @@ namespace ColorMatch.UI.PuzzleSelect {
 
             // the positive and negative extents of childrenContainer.RectPosition
 
-            var leftExtend = (RectSize.x - firstChild.RectSize.x) / 2;
-            var rightExtend = -(lastChild.RectPosition.x - (RectSize.x - lastChild.RectSize.x) / 2);
+            var leftExtent = (RectSize.x - firstChild.RectSize.x) / 2;
+            var rightExtent = -(lastChild.RectPosition.x - (RectSize.x - lastChild.RectSize.x) / 2);
 
-            if (childrenContainer.RectPosition.x > leftExtend && deltaX > 0) {
-                float diff = childrenContainer.RectPosition.x - leftExtend;
-                float max = RectSize.x - leftExtend;
+            if (childrenContainer.RectPosition.x > leftExtent && deltaX > 0) {
+                float diff = childrenContainer.RectPosition.x - leftExtent;
+                float max = RectSize.x - leftExtent;
                 deltaX = (max - Math.Min(diff, max)) / max * deltaX;
-            } else if (childrenContainer.RectPosition.x < rightExtend && deltaX < 0) {
-                float diff = childrenContainer.RectPosition.x - rightExtend;
+            } else if (childrenContainer.RectPosition.x < rightExtent && deltaX < 0) {
+                float diff = childrenContainer.RectPosition.x - rightExtent;
                 float max = -RectSize.x + (RectSize.x - lastChild.RectSize.x) / 2;
                 deltaX = (max - Math.Max(diff, max)) / max * deltaX;
             }
@@ -278,7 +278,7 @@ namespace ColorMatch.UI.PuzzleSelect {
             return deltaX;
         }
 
-        private void SnapChildNearstToVisibleCenter() {
+        private void SnapChildNearestToVisibleCenter() {
             var nearestChildIndex = GetChildIndexNearestToVisibleCenter();
             SnapToIndex(nearestChildIndex, SnapBackDurationSeconds);
         }
@@ -341,10 +341,10 @@ namespace ColorMatch.UI.PuzzleSelect {
                 var nearestLastChild = childrenContainer.GetChild(nearestChildIndex) as Control;
                 var remainingDeltaX = nearestLastChild.RectPosition.x - (RectSize.x - nearestLastChild.RectSize.x) / 2 - approximatePosition;
                 throwForceAdjustment = 2 * -remainingDeltaX/(float)approximateTerms;
-                throwForceAdjustmentDecleration = throwForceAdjustment/(float)approximateTerms;
+                throwForceAdjustmentDeceleration = throwForceAdjustment/(float)approximateTerms;
             } else {
                 throwForce = 0;
-                SnapChildNearstToVisibleCenter();
+                SnapChildNearestToVisibleCenter();
             }
         }
 
@@ -363,7 +363,7 @@ namespace ColorMatch.UI.PuzzleSelect {
                     float actualScrollForce = ClampDeltaAgainstExtents(scrollForce);
 
                     // compute the adjustment to ensure we don't hit a wall and get jammed in at the wrong position
-                    float adjustment = throwForceAdjustment - (throwForceAdjustmentDecleration * (throwProcessDelta - 1));
+                    float adjustment = throwForceAdjustment - (throwForceAdjustmentDeceleration * (throwProcessDelta - 1));
 
                     if(scrollForce == actualScrollForce) {
                         actualScrollForce += adjustment;
@@ -373,7 +373,7 @@ namespace ColorMatch.UI.PuzzleSelect {
 
                     if (Math.Abs(actualScrollForce) < minimumThrowForce) {
                         throwForce = 0;
-                        SnapChildNearstToVisibleCenter();
+                        SnapChildNearestToVisibleCenter();
                     }
                 }
 

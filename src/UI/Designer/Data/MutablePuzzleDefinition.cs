@@ -14,7 +14,7 @@ namespace ColorMatch.UI.Designer.Data
   /// </summary>
   public class MutablePuzzleDefinition : PuzzleDefinition
   {
-    private float diffculty;
+    private float difficulty;
 
     public MutablePuzzleDefinition(PuzzleDefinition def) : base(
       def.Id, def.Layout, def.Width, def.Height, def.ColorPoints, def.PinnedIndexes)
@@ -48,7 +48,7 @@ namespace ColorMatch.UI.Designer.Data
       PopulatePinnedMap();
       InvalidateHash();
 
-      diffculty = 0;
+      difficulty = 0;
     }
 
     public void AssignId(int id)
@@ -65,7 +65,7 @@ namespace ColorMatch.UI.Designer.Data
     {
       get
       {
-        if (diffculty == 0)
+        if (difficulty == 0)
         {
           var area = new Node2D();
           var layoutEngine = LayoutEngineFactory.CreateLayoutEngine(this, area, null);
@@ -126,7 +126,7 @@ namespace ColorMatch.UI.Designer.Data
 
                 estimate /= neighbours.Count();
 
-                diffculty += estimate;
+                difficulty += estimate;
               }
             }
           }
@@ -134,7 +134,7 @@ namespace ColorMatch.UI.Designer.Data
           area.QueueFree();
         }
 
-        return diffculty;
+        return difficulty;
       }
     }
 

@@ -16,14 +16,14 @@ namespace ColorMatch.UI.Designer.Generators.Color.Algorithm
       List<Godot.Color> colors = new List<Godot.Color>();
 
       // Take 4 colour shades out of the shared availble pool
-      var avaibleShades = ColorOptions.ToList();
+      var availableShades = ColorOptions.ToList();
       for (int i = 0; i < 4; i++)
       {
-        var idx = random.Next(0, avaibleShades.Count());
-        colors.Add(avaibleShades[idx]);
+        var idx = random.Next(0, availableShades.Count());
+        colors.Add(availableShades[idx]);
 
-        avaibleShades.RemoveAt(idx);
-        avaibleShades.RemoveAt(idx - (idx % 2));
+        availableShades.RemoveAt(idx);
+        availableShades.RemoveAt(idx - (idx % 2));
       }
       return colors;
     }
