@@ -28,7 +28,7 @@ namespace ColorMatch {
 
 		public int GetPuzzleIndexWithinChapter(PuzzleDefinition def) {
 			if (!puzzleToIndexMap.TryGetValue(def, out var index)) {
-				throw new System.ArgumentOutOfRangeException($"Puzzle with Id {def.Id} was not found in this chapter");
+				throw new System.ArgumentOutOfRangeException(nameof(def), $"Puzzle with Id {def.Id} was not found in this chapter");
 			}
 			return index;
 		}

@@ -116,8 +116,8 @@ public sealed class DataLabel : DataLabelBase {
 			} else {
 				// We have catalogs. Ask a catalog to provide a translated version.
 				// If not found, falls back to base locale strings provided above,
-				// so we don't have to set default here.
-				text = GetStringFromCatalogs(gettextCatalogs, gettextKey, true, pluralValue) ?? text;
+				// the plural for anything that's not a 1, as gettext does.
+				text = GetStringFromCatalogs(gettextCatalogs, gettextKey, true, pluralValue) ?? (pluralValue != 1 ? TextPlural : text);
 			}
 		}
 

@@ -42,7 +42,7 @@ namespace ColorMatch
 
             // Load chapter and puzzle definitions from json
             IEnumerable<object> rootObj = (IEnumerable<object>)JsonConvert.DeserializeObject(jsonText, GetDeserializeType(), jsonSettings);
-            this.Chapters = rootObj.Cast<ChapterDefinition>().ToList();
+            this.Chapters = rootObj?.Cast<ChapterDefinition>().ToList();
 
             if (this.Chapters == null)
                 throw new ApplicationException("PuzzleManager got 0 Chapters after parsing. Did DeserializeObject(...) fail?");

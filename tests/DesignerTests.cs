@@ -116,6 +116,16 @@ namespace ColorMatch.Tests
 			Assert.Equal(errors, program.Errors.Count());
 			Assert.Equal(4, manager.Chapters.Count);
 
+			// The puzzle form, made as DesignerMain makes it, refuses a size with other characters too.
+			var puzzleForm = PackedSceneResolver.Singleton.Value.Instance<PuzzleDesigner>();
+			puzzleForm.Init();
+			puzzleForm.New();
+			Program.Field<LineEdit>(puzzleForm, "widthEdit").Text = "5x";
+			Program.Field<LineEdit>(puzzleForm, "heightEdit").Text = "9";
+			program.Press(Program.Field<Button>(puzzleForm, "generateButton"));
+			Assert.Contains("Invalid input for width / height", GD.LogLines);
+			Assert.Equal(errors, program.Errors.Count());
+
 			Program.Field<LineEdit>(popup, "widthMinEdit").Text = "8";
 			program.Back();
 			Assert.Equal(new object[] { Layout.Rect, 8, 9, 18, 19, 6, 0.5f }, Assert.Single(recorder.Calls));
@@ -145,6 +155,7 @@ namespace ColorMatch.Tests
 			Assert.Equal(29, added.Id);
 			Assert.Same(added, hexChapter.Puzzles.Last());
 			Assert.Equal(3, hexChapter.GetPuzzleIndexWithinChapter(added));
+			Assert.StartsWith("Puzzle with Id 1 was not found in this chapter", Assert.Throws<System.ArgumentOutOfRangeException>(() => hexChapter.GetPuzzleIndexWithinChapter(manager.GetPuzzleDefinitionByPuzzleId(1))).Message);
 			Assert.Same(added, manager.GetPuzzleDefinitionByPuzzleId(29));
 			Assert.Same(hexChapter, manager.GetChapterByPuzzle(added));
 

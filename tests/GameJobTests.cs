@@ -202,8 +202,21 @@ namespace ColorMatch.Tests
 			program.StepUntil(() => chapters.Visible && !items[1].Locked, 15);
 			Assert.Equal(new[] { false, false, false, true }, items.Select(i => i.Locked));
 			program.Step(3);
-			program.Press(items[1]);
+			// Pressed while its unlock highlight pulses (a tap at the item lands on its full-rect backgrounds, whose
+			// mouse filters only a scene sets): the pressed background shows in full.
+			var at = items[1].RectSize / 2;
+			items[1]._GuiInput(new InputEventMouseButton { Position = at, Pressed = true, ButtonIndex = (int)ButtonList.Left });
+			program.Step();
+			Assert.Equal(1f, Program.Field<Control>(items[1], "pressedBG").Modulate.a);
+			items[1]._GuiInput(new InputEventMouseButton { Position = at, Pressed = false, ButtonIndex = (int)ButtonList.Left });
+			program.Step();
+			// Opened again while it hides: it stays open, and the back request closes it.
+			program.Press(Program.Field<Button>(select, "chapterButton"));
 			program.Step(1);
+			Assert.True(chapters.Visible);
+			program.Back();
+			program.Step(1);
+			Assert.False(chapters.Visible);
 			var scroller = Program.Field<PuzzleSelectScroller>(select, "scrollArea");
 			var cards = scroller.GetChild(0).GetChildren().Cast<PuzzleSelectItem>();
 			Assert.Equal(Enumerable.Range(4, 20), cards.Select(c => c.PuzzleDefinition.Id));
@@ -350,6 +363,10 @@ namespace ColorMatch.Tests
 			program.Step(1);
 			program.Back();
 			Assert.True(confirmed.IsCompleted);
+			// Shown again while it is still hiding: it stays.
+			quick.PopupCenteredTransition();
+			program.Step(1);
+			Assert.True(quick.Visible);
 		}
 	}
 }

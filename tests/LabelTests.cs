@@ -65,6 +65,10 @@ namespace ColorMatch.Tests
 			translations.Locale = "de";
 			Assert.Equal("Schließe 2 Kapitel ab, um diese freizuschalten", unlock.Text);
 			Assert.Equal("Neu starten", restart.Text);
+
+			// A key that no catalog holds: the scene's texts, the plural for anything but 1.
+			unlock.Catalog(new System.Collections.Generic.List<GetText.Catalog>(), "res://UI/PuzzleSelect/ChapterSelectSeparator.tscn::/UnlockLabel:tooltip");
+			Assert.Equal("2 chapters", unlock.Text);
 		}
 
 		[Fact]

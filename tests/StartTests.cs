@@ -35,6 +35,12 @@ namespace ColorMatch.Tests
 			// The designer stops at ChapterDesigner's TopBar, which only a scene file would hold, after loading the manifest.
 			var manager = Program.Field<ColorMatch.UI.Designer.Data.MutablePuzzleManager>(program.Main, "puzzleManager");
 			Assert.Equal(4, manager.Chapters.Count);
+
+			// An empty manifest parses to nothing: the start says so.
+			var res = Program.CopyOfRes();
+			System.IO.File.WriteAllText(System.IO.Path.Combine(res, "Puzzles.json"), "");
+			using var empty = new Program("DesignerMain", resFolder: res);
+			Assert.Contains(empty.Errors, e => e.Contains("PuzzleManager got 0 Chapters after parsing"));
 		}
 
 		[Fact]

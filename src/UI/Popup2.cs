@@ -66,6 +66,10 @@ namespace ColorMatch.UI
             Vector2 position = this.RectPosition;
 
             this.transitionTween.RemoveAll();
+            if (this.transitionTween.IsConnected("tween_all_completed", this, nameof(OnPopupHideTransitionCompleted)))
+            {
+                this.transitionTween.Disconnect("tween_all_completed", this, nameof(OnPopupHideTransitionCompleted));
+            }
 
             float duration = 0.45f;
             float startYPos = this.GetViewportRect().Size.y;

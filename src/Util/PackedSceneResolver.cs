@@ -146,7 +146,7 @@ namespace ColorMatch.Util
 				var resolvedNode = node.GetNodeOrNull(path) ?? node.FindNode(path);
 				if (resolvedNode == null)
 				{
-					throw new InvalidOperationException(string.Format("Failed to resolve nodepath '{0}' for member '{1}.{2}'", map.NodeAttr.Path, node.GetType(), map.Member.Name));
+					throw new InvalidOperationException(string.Format("Failed to resolve nodepath '{0}' for member '{1}.{2}'", path, node.GetType(), map.Member.Name));
 				}
 
 				// Is property or field being mapped?

@@ -132,6 +132,7 @@ namespace ColorMatch.UI.Designer
         {
             New();
             UpdateDefinition(def, false, false);
+            lastDefValid = true;
         }
 
         public void New()
@@ -147,7 +148,7 @@ namespace ColorMatch.UI.Designer
 
         private void OnGenerateButtonPressed()
         {
-            Regex r = new Regex("[0-9]+");
+            Regex r = new Regex("^[0-9]+$");
             if (!(r.IsMatch(widthEdit.Text) && r.IsMatch(heightEdit.Text)))
             {
                 GD.Print("Invalid input for width / height");

@@ -273,6 +273,10 @@ namespace ColorMatch.UI.PuzzleSelect
         public void TransitionShowHide(bool show, bool fast = true)
         {
             transitionTween.RemoveAll();
+            if (transitionTween.IsConnected("tween_all_completed", this, nameof(OnShowHideTransitionCompleted)))
+            {
+                transitionTween.Disconnect("tween_all_completed", this, nameof(OnShowHideTransitionCompleted));
+            }
 
             float expand = 1.3f;
             float duration = fast ? .25f : .45f;

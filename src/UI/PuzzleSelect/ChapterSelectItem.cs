@@ -73,7 +73,7 @@ namespace ColorMatch.UI.PuzzleSelect
                 else if (bgVisible)
                 {
                     highlightTween.StopAll();
-                    this.pressedBG.Modulate = new Color(0, 0, 0, 0);
+                    this.pressedBG.Modulate = new Color(1, 1, 1, 1);
                 }
             }
             base._Draw();

@@ -222,6 +222,10 @@ namespace ColorMatch.UI.PuzzleSelect
         private void OnChapterButtonPressed()
         {
             this.chapterSelect.Visible = true;
+            if (this.chapterSelect.IsConnected("ShowHideTransitionCompleted", this, nameof(OnChapterSelectHideTransitionCompleted)))
+            {
+                this.chapterSelect.Disconnect("ShowHideTransitionCompleted", this, nameof(OnChapterSelectHideTransitionCompleted));
+            }
             this.chapterSelect.TransitionShowHide(true);
             buttonSound.Play();
         }

@@ -374,6 +374,7 @@ namespace ColorMatch.UI.PuzzleSelect {
                     if (Math.Abs(actualScrollForce) < minimumThrowForce) {
                         throwForce = 0;
                         SnapChildNearestToVisibleCenter();
+                        break;
                     }
                 }
 

@@ -101,8 +101,15 @@ namespace ColorMatch.Util.Localization
 
             file.Open(path, Godot.File.ModeFlags.Read)
                 .ThrowOnError($"Unable to open language file at '{path}'");
-            var catalog = new GetText.Catalog(new ColorMatch.Util.IO.FileStream(file));
-            file.Close();
+            GetText.Catalog catalog;
+            try
+            {
+                catalog = new GetText.Catalog(new ColorMatch.Util.IO.FileStream(file));
+            }
+            finally
+            {
+                file.Close();
+            }
 
             string locale = GetLocaleForCatalog(catalog);
             if (locale == null)
